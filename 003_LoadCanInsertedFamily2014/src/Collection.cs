@@ -1,0 +1,522 @@
+/*
+ * Opens the Collection companion window, or restores it when a process of that name is already
+ * running, and then hooks idleUpdate to the host's Idling event so the shared settings are read on
+ * each idle tick. The launch and subscription steps sit inside a try that swallows every error,
+ * and nothing happens at all unless the connection check succeeds. idleUpdate acts on CLOSE 1 by
+ * placing a downloaded family, opening a matching project through LoadGroup, or copying a wall
+ * type from a template, according to suffix. It acts on CLOSE 3 by unhooking itself, and it always
+ * writes CLOSE back to 0 after acting.
+ */
+#region Namespaces
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Text;
+
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Diagnostics;
+using System.Windows.Forms;
+using _2014227;
+#endregion
+
+namespace LoadCanInsertedFamily_2014
+{
+    /// <summary>
+    /// With manual transaction mode no transaction is supplied by the host; each change to the
+    /// model below opens and commits one explicitly.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class Collection : IExternalCommand
+    {
+        private const int WM_KEYDOWN = 0x100;
+        private const int WM_KEYUP = 0x101;
+        private const int WM_SYSKEYUP = 0x105;
+        private const int WM_SYSKEYDOWN = 0x104;
+        /// <summary>
+        /// WM_CHAR is the message code used with SendMessage to deliver single characters to a
+        /// window.
+        /// </summary>
+        private const int WM_CHAR = 0x102;
+        [DllImport("user32.dll", EntryPoint = "GetWindowText")]
+        public static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
+        [DllImport("user32.dll", EntryPoint = "GetForegroundWindow", CharSet = CharSet.Auto, ExactSpelling = true)]
+        public static extern IntPtr GetForegroundWindow();//IntPtr代表窗体指针
+        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
+        public static extern int SetForegroundWindow(IntPtr hWnd);//IntPtr代表窗体指针
+        [DllImport("user32.dll", EntryPoint = "PostMessage")]
+        public static extern bool PostMessage(IntPtr hWnd, int msg, int wParam, int IParam);
+        /// <summary>
+        /// SendMessage waits until the receiving window processes each message, keeping the sent
+        /// characters in sequence.
+        /// </summary>
+        [DllImport("user32.dll", EntryPoint = "SendMessage")]
+        private static extern int SendMessage(IntPtr hWnd, int Msg, int wParam, int lParam);
+        [DllImport("user32.DLL", EntryPoint = "ShowWindow")]
+        private static extern bool ShowWindow(IntPtr handler, int nCmdShow);//只要记住nCmdShow为3表示最大化，6为最小化，1为正常(也可能是3)。
+        /// <summary>
+        /// Handle of the window that receives the characters sent once a wall type is present in
+        /// the project.
+        /// </summary>
+        private IntPtr m_IntPtr;
+
+        /// <summary>
+        /// Invoked on each run of the command; the result is Succeeded in every path, including a
+        /// failed connection check or a swallowed launch error.
+        /// </summary>
+        public Result Execute(
+          ExternalCommandData commandData,
+          ref string message,
+          ElementSet elements)
+        {
+
+            // When Status is false, no folder is created, no window is opened and no polling
+            // starts.
+            var m_CheckServeStatus = new CheckServeStatus();
+            m_CheckServeStatus.CheckServe("http://www.baidu.com/");
+            if (m_CheckServeStatus.Status)
+            {
+                // Shared download folder; it is created up front so that directory listings in
+                // idleUpdate and LoadGroup do not fail on a missing path.
+                string File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
+                if (!System.IO.Directory.Exists(File_Local))
+                {
+                    System.IO.Directory.CreateDirectory(File_Local);
+                }
+
+                bool b = false;
+                INIClass browser = new INIClass("config.ini", "Browser");
+                string id = browser.IniReadValue("CONFIG", "ID");
+                // Errors from launching or subscribing are swallowed, so a missing executable
+                // fails silently.
+                try
+                {
+
+                    // Writes 2 under key F; the Command class writes 1 to the same key.
+                    browser.IniWriteValue("CONFIG", "F", "2");
+                    // Every process named Collection is restored and brought to the front, because
+                    // this loop has no break; b records that at least one was found.
+                    Process[] myProcesses = Process.GetProcesses();
+                    for (int i = 0; i < myProcesses.Length; i++)
+                    {
+
+                        if ("Collection" == myProcesses[i].ProcessName)
+                        {
+                            if (myProcesses[i].ProcessName == "Collection")
+                            {
+                                b = true;
+                                ShowWindow(myProcesses[i].MainWindowHandle, 1);
+                                SetForegroundWindow(myProcesses[i].MainWindowHandle);
+                            }
+                            else
+                            {
+                                myProcesses[i].Kill();
+                            }
+                        }
+                    }
+                    if (!b)
+                    {
+                        // Derives the add-in folder by cutting the assembly path at its last
+                        // backslash. Example: D:\Tools\Lib.dll gives D:\Tools, so the target is
+                        // D:\Tools\Browser\Collection.exe.
+                        var that = System.Reflection.Assembly.GetExecutingAssembly();
+                        string thatPath = that.Location;
+                        string ApplicationRootPath = thatPath.Remove(thatPath.LastIndexOf("\\"));
+                        string Browser_path = ApplicationRootPath + @"\Browser\Collection.exe";
+                        System.Diagnostics.Process file = System.Diagnostics.Process.Start(Browser_path);
+                        // Idle polling is attached only when Process.Start hands back a process
+                        // object.
+                        if (file != null)
+                        {
+                            commandData.Application.Idling += new EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs>(idleUpdate);
+                        }
+                    }
+                    else
+                    {
+                        // A Collection window already exists, so polling is attached without
+                        // starting another one.
+                        commandData.Application.Idling += new EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs>(idleUpdate);
+                    }
+                }
+                catch
+                {
+                    
+                }
+            }
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// Scans the download folder for a project file whose prefix before the first underscore
+        /// equals name, then lets the shell open that file. Files without an underscore and those
+        /// containing the wall-template name are ignored. Example: Gate_A.rvt becomes Gate_A, its
+        /// prefix is Gate, and it is opened for name Gate. Per-file errors are skipped silently,
+        /// and a folder error is reported in a message box.
+        /// </summary>
+        private void LoadGroup(UIApplication uiApp, Document doc, string name)
+        {
+            string File_Local = null;
+            string familyName = null;
+            Transaction _family_trans = new Transaction(doc, "加载");
+            try
+            {
+                File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
+                DirectoryInfo root = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
+                foreach (FileInfo f in root.GetFiles())
+                {
+                    if (f.Name.Contains("系统墙族类型") || !f.Name.Contains("_"))
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        string tempName = f.Name.Replace(".rvt", "");
+                        familyName = tempName;
+                        familyName = familyName.Split(new[] { '_' })[0];
+                        if (familyName == name)
+                        {
+                            File_Local = File_Local + "\\" + tempName + ".rvt";
+                            System.Diagnostics.Process.Start(File_Local);
+                            break;
+                        }
+                    }
+                    catch
+                    {
+
+                    }
+                }
+
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show(ex.Message);
+            }
+        }
+
+
+
+
+        /// <summary>
+        /// Called repeatedly while the host is idle; it does real work only when CLOSE reads 1 or
+        /// 3. The active document is dereferenced first, so an open project is required every time
+        /// it fires.
+        /// </summary>
+        void idleUpdate(object sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
+        {
+            UIApplication uiapp = sender as UIApplication;
+            UIDocument uidoc = uiapp.ActiveUIDocument;
+            Document doc = uidoc.Document;
+
+            Document familyDoc = null;
+            Family family = null;
+            FamilySymbol symbol = null;
+            string File_Local = null;
+            bool isOpenFile1 = false;
+
+            // Carries the downloaded family name into the predicate used for the fallback lookup.
+            FamilyNameClass c = new FamilyNameClass();
+            c.FamilyName = null;
+
+            INIClass browser = new INIClass("config.ini", "Browser");
+            string CLOSE = browser.IniReadValue("CONFIG", "CLOSE");
+            string DYJJName = browser.IniReadValue("CONFIG", "Name");
+            string DYJJ_SUFFIX = browser.IniReadValue("CONFIG", "suffix");
+            
+            foreach (Process processName in System.Diagnostics.Process.GetProcesses())
+            {
+                if (processName.ProcessName == "WinFormDemo")
+                {
+                    break;
+                }
+            }
+
+            try
+            {
+                // A pending request is signalled by CLOSE 1. A suffix of exactly rfa selects
+                // family placement, exactly .rvt selects opening a project, and any other value
+                // selects copying the wall type named by Name.
+                if (CLOSE == "1" && !isOpenFile1)
+                {
+                    if (DYJJ_SUFFIX == "rfa")
+                    {
+                        // Loading a family modifies the project, which requires an active
+                        // transaction.
+                        Transaction _family_trans = new Transaction(doc, "加载");
+                        _family_trans.Start();
+                        try
+                        {
+                        File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
+
+                        DirectoryInfo root = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
+                        // Uses the first file with rfa anywhere in its name. Example: Column.rfa
+                        // yields the name Column and the path <folder>\Column.rfa.
+                        foreach (FileInfo f in root.GetFiles())
+                        {
+                            if (f.Name.Contains("rfa"))
+                            {
+                                string path_familyName2 = f.Name.Replace(".rfa", "");
+                                c.FamilyName = path_familyName2;
+                                File_Local = File_Local + "\\" + path_familyName2 + ".rfa";
+                                //打开族文档注意族文件后缀是.rfa
+                                doc.LoadFamily(File_Local, out family);
+                                break;
+                            }
+                        }
+
+                        // When the family already exists in the project, LoadFamily gives no
+                        // family back, so it is looked up among loaded families by exact name. If
+                        // none matches, First throws into the empty catch and symbol remains null.
+                        if (family == null)
+                        {
+                            FilteredElementCollector _familyFilter = new FilteredElementCollector(doc);
+                            ICollection<Element> _families = _familyFilter.OfClass(typeof(Family)).ToElements();
+                            IEnumerable<Element> _fs = _families.Where(c.IsFamilyName);
+                            family = _fs.First() as Family;
+                        }
+
+                        // Placement uses only the family's first type.
+                        foreach (FamilySymbol fs in family.Symbols)
+                        {
+                            symbol = fs;
+                            break;
+                        }
+                        }
+                        catch
+                        {
+
+                        }
+
+
+
+                        // The commit must come before the prompt, since interactive placement
+                        // cannot start inside an open transaction.
+                        _family_trans.Commit();
+
+                        // Waits for the user to finish placing. An exception here, such as on
+                        // cancel, lands in the outer catch, which resets CLOSE and empties the
+                        // download folder.
+                        uidoc.PromptForFamilyInstancePlacement(symbol);
+
+
+                        File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor" ;
+                        DirectoryInfo root1 = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
+                        // Removes every file with rfa in its name once placement ends, so a later
+                        // request cannot pick up an older download first.
+                        foreach (FileInfo f in root1.GetFiles())
+                        {
+                            if (f.Name.Contains("rfa"))
+                            {
+                                string path_familyName2 = f.Name.Replace(".rfa", "");
+                                string deletePath = File_Local + "\\" + path_familyName2 + ".rfa";
+                                System.IO.File.Delete(deletePath);
+                            }
+                        }
+                    }
+                    else if (DYJJ_SUFFIX == ".rvt")
+                    {
+                        // Name is matched against each file's prefix before the first underscore.
+                        LoadGroup(uiapp, doc, DYJJName);
+                    }
+                    else
+                    {
+                        var that = System.Reflection.Assembly.GetExecutingAssembly();
+                        // 方便起见，直接用Location属性获取dll路径，其他寻找相对location的文件夹都是事先确定好的不会变
+                        var thatPath = that.Location;
+                        // 获得dll所在的目录（文件夹）的目录路径！也就是xxx，父目录
+                        string ApplicationRootPath = thatPath.Remove(thatPath.LastIndexOf("\\"));
+                        // Fallback template next to the add-in; the download folder's copy at
+                        // familyPath is tried first.
+                        string path = ApplicationRootPath + @"\Browser\rvt\系统墙族类型.rvt";
+                        string familyPath = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor" + "\\" + "系统墙族类型.rvt";
+                        WallType EWallType = null;
+                        WallType EWallType3 = null;
+
+                        #region[家族]
+                        // If the project already holds a wall type called Name, the copy step is
+                        // skipped.
+                        FilteredElementCollector _familyFilter2 = new FilteredElementCollector(doc);
+                        ICollection<Element> _families2 = _familyFilter2.OfClass(typeof(WallType)).ToElements();
+
+                        bool isContainName = false;
+                        foreach (Element e1 in _families2)
+                        {
+                            Element e2 = e1;
+                            WallType e3 = e2 as WallType;
+                            if (e3.Name == DYJJName)
+                            {
+                                isContainName = true;
+                                break;
+                            }
+                            else
+                            {
+
+                            }
+                        }
+                        #endregion
+                        try
+                        {
+                            if (!isContainName)
+                            {
+                                // The downloaded template copy wins over the shipped one; cleanup
+                                // loops skip files carrying that template name, so the copy is
+                                // kept.
+                                if (System.IO.File.Exists(familyPath))
+                                {
+                                    familyDoc = doc.Application.OpenDocumentFile(familyPath);
+                                }
+                                else
+                                {
+                                    familyDoc = doc.Application.OpenDocumentFile(path);
+                                }
+
+                                FilteredElementCollector _familyFilter = new FilteredElementCollector(familyDoc);
+                                ICollection<Element> _families = _familyFilter.OfClass(typeof(WallType)).ToElements();
+
+                                // When no wall type in the template is called Name, EWallType is
+                                // left null, reading its Id throws, and the catch below closes the
+                                // template.
+                                foreach (Element e1 in _families)
+                                {
+                                    Element e2 = e1;
+                                    WallType e3 = e2 as WallType;
+                                    if (e3.Name == DYJJName)
+                                    {
+                                        EWallType = e3;
+                                        break;
+                                    }
+                                    else
+                                    {
+
+                                    }
+                                }
+
+                                // The destination document needs its own transaction for
+                                // CopyElements; the null argument means no transform is applied.
+                                Transaction _tran = new Transaction(doc);
+
+                                _tran.Start("copyFamily");
+
+                                IList<ElementId> _wallIds = new List<ElementId>();
+                                _wallIds.Add(EWallType.Id);
+
+                                CopyPasteOptions _options = new CopyPasteOptions();
+
+                                ElementTransformUtils.CopyElements(familyDoc, _wallIds, doc, null, _options);
+
+                                _tran.Commit();
+                                // Closes the template right after a successful commit so it does
+                                // not remain open.
+                                familyDoc.Close();
+                            }
+
+                        }
+                        catch
+                        {
+                            // A separate try is needed because familyDoc is null if opening
+                            // failed, and calling Close would throw a second time.
+                            try
+                            {
+                                familyDoc.Close();
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        #region[家族]
+                        // A fresh lookup covers both cases, type already present or just copied,
+                        // and finds nothing when the copy failed.
+                        FilteredElementCollector _familyFilter3 = new FilteredElementCollector(doc);
+                        ICollection<Element> _families3 = _familyFilter3.OfClass(typeof(WallType)).ToElements();
+
+                        foreach (Element e1 in _families3)
+                        {
+                            Element e2 = e1;
+                            WallType e3 = e2 as WallType;
+                            if (e3.Name == DYJJName)
+                            {
+                                EWallType3 = e3;
+                                break;
+                            }
+                            else
+                            {
+
+                            }
+                        }
+                        #endregion
+                        // An empty transaction is started and committed, then w and a are sent to
+                        // m_IntPtr as two WM_CHAR messages.
+                        if (EWallType3 != null)
+                        {
+                            Transaction _tran = new Transaction(doc);
+                            _tran.Start("copyFamily");
+                            _tran.Commit();
+                            SetForegroundWindow(m_IntPtr);
+                            byte[] buffer = Encoding.ASCII.GetBytes("wa"); //小写keycode
+                            for (int i = 0; i < buffer.Length; i++)
+                            {
+                                SendMessage(m_IntPtr, WM_CHAR, buffer[i], 0);
+                            }
+                        }
+                    }
+                    // Clears the request; otherwise the next idle tick would repeat it, since
+                    // Idling fires continuously while the host is idle.
+                    browser.IniWriteValue("CONFIG", "CLOSE", "0");
+                }
+                else if (CLOSE == "3")
+                {
+                    // Removes the subscription bound to this object's idleUpdate, ending the
+                    // polling, and clears the flag.
+                    uiapp.Idling -= new EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs>(idleUpdate);
+                    browser.IniWriteValue("CONFIG", "CLOSE", "0");
+                }
+            }
+            catch
+            {
+                // On any error the request is cleared and all downloads are deleted except files
+                // whose name contains the wall-template name; a file that fails to delete is
+                // skipped.
+                browser.IniWriteValue("CONFIG", "CLOSE", "0");
+                File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
+                DirectoryInfo root1 = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
+                foreach (FileInfo f in root1.GetFiles())
+                {
+                    if (f.Name.Contains("系统墙族类型"))
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        string deletePath = File_Local + "\\" + f.Name;
+                        System.IO.File.Delete(deletePath);
+                    }
+                    catch
+                    {
+
+                    }
+                }
+            }
+        }
+
+        #region[家族名称]
+        /// <summary>
+        /// Holds one name so its method can be passed to Where; matching uses exact, case-sensitive
+        /// string equality.
+        /// </summary>
+        private sealed class FamilyNameClass
+        {
+            public string FamilyName = null;
+            public bool IsFamilyName(Element el)
+            {
+                return el.Name == FamilyName;
+            }
+        }
+        #endregion
+
+    }
+}

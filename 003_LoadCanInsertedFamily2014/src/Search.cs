@@ -1,0 +1,403 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using _2014227;
+
+namespace LoadCanInsertedFamily_2014
+{
+    [Regeneration(RegenerationOption.Manual)]
+    [Transaction(TransactionMode.Manual)]
+    public class Search : IExternalCommand
+    {
+        private const int WM_KEYDOWN = 0x0100;
+        private const int WM_KEYUP = 0x0101;
+        private const int WM_SYSKEYUP = 0x0105;
+        private const int WM_SYSKEYDOWN = 0x0104;
+        private const int WM_CHAR = 0x0102;
+
+        private IntPtr m_IntPtr;
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowText")]
+        public static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
+        [DllImport("user32.dll", EntryPoint = "GetForegroundWindow", CharSet = CharSet.Auto, ExactSpelling = true)]
+        public static extern IntPtr GetForegroundWindow();
+        [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
+        public static extern int SetForegroundWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll", EntryPoint = "PostMessage")]
+        public static extern bool PostMessage(IntPtr hWnd, int msg, int wParam, int IParam);
+
+        [DllImport("user32.dll", EntryPoint = "SendMessage")]
+        private static extern int SendMessage(IntPtr hWnd, int Msg, int wParam, int lParam);
+
+
+
+
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            CheckServeStatus CSS = new CheckServeStatus();
+            CSS.CheckServe("http://www.baidu.com/");
+            if (CSS.Status == true)
+            {
+                string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+                if (!Directory.Exists(path))
+                {
+                    Directory.CreateDirectory(path);
+                }
+                
+                INIClass IC = new INIClass("config.ini", "Browser");
+                string ID = IC.IniReadValue("CONFIG", "ID");
+                try
+                {
+                    IC.IniWriteValue("CONFIG", "F", "2");
+
+                    Process[] Processes = Process.GetProcesses();
+                    for (int i = 0; i < Processes.Length; i++)
+                    {
+                        if (Processes[i].ProcessName == "WinFormDemo" || Processes[i].ProcessName == "Information")
+                        {
+                            Processes[i].Kill();
+                            break;
+                        }
+                    }
+                    Assembly a = Assembly.GetExecutingAssembly();
+                    string addinFolder = a.Location.Remove(a.Location.LastIndexOf(@"\"));
+                    string open = addinFolder + @"\Browser\WinFormDemo.exe";
+                    Process Process2 = Process.Start(open);
+                    if (Process2 != null)
+                    {
+                        commandData.Application.Idling += idleUpdate;
+                    }
+                    
+                }
+                catch
+                {
+
+                }
+
+            }
+            return Result.Succeeded;
+        }
+
+
+
+        private void LoadGroup(UIDocument uidoc, Document doc, string name)
+        {
+            FamilySymbol fs = null;
+            Family finalF = null;
+            string path=null;
+            Boolean IsRightFamily = true;
+            Group finalGroup = null;
+            string GroupName = null;
+            Document gDoc = null;
+            Transaction transaction = new Transaction(doc, "加载");
+            transaction.Start();
+            path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+            DirectoryInfo DF = new DirectoryInfo(path + @"\");
+            FileInfo[] Files = DF.GetFiles();
+            foreach (FileInfo fi in Files)
+            {
+                if (!fi.Name.Contains("系统墙族类型"))
+                {
+                    string s = fi.Name.Replace(".rvt", "");
+                    GroupName = s;
+                    path = path + @"\" + s + ".rvt";
+                    gDoc = doc.Application.OpenDocumentFile(path);
+                    FilteredElementCollector collector = new FilteredElementCollector(gDoc);
+                    ICollection<Element> els = collector.OfClass(typeof(Group)).ToElements();
+                    foreach (Element e in els)
+                    {
+                        Group group = e as Group;
+                        if (group.Name == name)
+                        {
+                            finalGroup = group;
+                            break;
+                        }
+                    }
+
+                    IList<ElementId> copiedElements = new List<ElementId>();
+                    copiedElements.Add(finalGroup.Id);
+                    ElementTransformUtils.CopyElements(gDoc, copiedElements, doc, null, new CopyPasteOptions());
+                    gDoc.Close();
+                    break;
+                }
+
+            }
+
+            transaction.Commit();
+
+
+        }
+
+        void idleUpdate(object sender, IdlingEventArgs e)
+        {
+            UIApplication uiapp = sender as UIApplication;
+            UIDocument uiDoc = uiapp.ActiveUIDocument;
+            Document doc = uiDoc.Document;
+            Document gDoc = null;
+            Family finalF = null;
+            
+            FamilySymbol fs = null;
+            string path=null;
+            Boolean openWeb = false;
+            string name1=null;
+            INIClass IC = new INIClass("config.ini", "Browser");
+            string CLOSE = IC.IniReadValue("CONFIG", "CLOSE");
+            string name=IC.IniReadValue("CONFIG", "Name");
+            string suffix = IC.IniReadValue("CONFIG", "suffix");
+
+            foreach (Process Process in Process.GetProcesses())
+            {
+                if (Process.ProcessName == "WinFormDemo")
+                {
+                    openWeb = true;
+                    break;
+                }
+            }
+            try
+            {
+                if (CLOSE == "1" && openWeb == false)
+                {
+                    uiapp.Idling -= idleUpdate;
+                    if (suffix == "rfa")
+                    {
+
+                        Transaction transaction1 = new Transaction(doc, "加载");
+                        transaction1.Start();
+                        try
+                        {
+                            path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+                            DirectoryInfo DF = new DirectoryInfo(path + @"\");
+                            FileInfo[] Files = DF.GetFiles();
+
+                            foreach (FileInfo fi in Files)
+                            {
+                                FileInfo fiInfo = fi;
+
+                                if (fiInfo.Name.Contains("rfa"))
+                                {
+                                    String ss = fiInfo.Name.Replace(".rfa", "");
+                                    name1 = ss;
+                                    path = path + @"\" + ss + ".rfa";
+                                    doc.LoadFamily(path, out finalF);
+                                    break;
+                                }
+                            }
+
+                            if (finalF == null)
+                            {
+                                FilteredElementCollector collector = new FilteredElementCollector(doc);
+                                ICollection<Element> familyCollection = collector.OfClass(typeof(Family)).ToElements();
+                                IEnumerable<Element> families = from el in familyCollection where el.Name == name1 select el;
+                                finalF = families.First() as Family;
+                            }
+
+
+
+                            foreach (FamilySymbol symbol in finalF.Symbols)
+                            {
+                                fs = symbol;
+                                break;
+                            }
+
+
+                        }
+                        catch
+                        {
+
+                        }
+                        transaction1.Commit();
+
+
+
+                        uiDoc.PromptForFamilyInstancePlacement(fs);
+
+
+
+
+
+
+                        path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+                        DirectoryInfo DF2 = new DirectoryInfo(path + @"\");
+                        FileInfo[] Files2 = DF2.GetFiles();
+                        foreach (FileInfo fi1 in Files2)
+                        {
+                            FileInfo fiInfo = fi1;
+
+                            if (fiInfo.Name.Contains("rfa"))
+                            {
+                                String ss = fiInfo.Name.Replace(".rfa", "");
+                                string filePath = path + @"\" + ss + ".rfa";
+                                File.Delete(filePath);
+                            }
+                        }
+
+
+                    }
+                    else if (suffix == ".rvt")
+                    {
+                        LoadGroup(uiDoc, doc, name);
+                        path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+                        DirectoryInfo DF = new DirectoryInfo(path + @"\");
+                        FileInfo[] Files = DF.GetFiles();
+                        foreach (FileInfo fi in Files)
+                        {
+                            FileInfo fiInfo = fi;
+
+                            if (fiInfo.Name.Contains("rvt") && !fiInfo.Name.Contains("系统墙族类型"))
+                            {
+                                String ss = fiInfo.Name.Replace(".rvt", "");
+                                string filePath = path + @"\" + ss + ".rvt";
+                                File.Delete(filePath);
+                            }
+                        }
+
+
+                    }
+                    else
+                    {
+                        Assembly a = Assembly.GetExecutingAssembly();
+                        string addinFolder = a.Location.Remove(a.Location.LastIndexOf(@"\"));
+                        string sourcePath = addinFolder + @"\Browser\rvt\" + "系统墙族类型" + ".rvt";
+                        string sourcePath2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer" + @"\" + "系统墙族类型" + ".rvt";
+                        WallType F1 = null;
+                        WallType F2 = null;
+
+
+
+                        FilteredElementCollector collector1 = new FilteredElementCollector(doc);
+                        ICollection<Element> wallTypes1 = collector1.OfClass(typeof(WallType)).ToElements();
+                        bool t2 = false;
+                        foreach (Element e in wallTypes1)
+                        {
+                            Element ee = e as Element;
+                            WallType f = ee as WallType;
+                            if (f.Name == name)
+                            {
+                                t2 = true;
+                                break;
+                            }
+
+                        }
+                        try
+                        {
+                            if (t2 == false)
+                            {
+                                if (System.IO.File.Exists(sourcePath2) == true)
+                                {
+                                    gDoc = doc.Application.OpenDocumentFile(sourcePath2);
+                                }
+                                else
+                                {
+                                    gDoc = doc.Application.OpenDocumentFile(sourcePath);
+                                }
+                                collector1 = new FilteredElementCollector(gDoc);
+                                wallTypes1 = collector1.OfClass(typeof(WallType)).ToElements();
+                                foreach (Element e in wallTypes1)
+                                {
+                                    Element ee = e as Element;
+                                    WallType f = ee as WallType;
+                                    if (f.Name == name)
+                                    {
+                                        F1 = f;
+                                        break;
+                                    }
+
+                                }
+
+                                Transaction ts = new Transaction(doc);
+                                ts.Start("copyFamily");
+                                IList<ElementId> copiedElements = new List<ElementId>();
+                                copiedElements.Add(F1.Id);
+                                ElementTransformUtils.CopyElements(gDoc, copiedElements, doc, null, new CopyPasteOptions());
+                                ts.Commit();
+                                gDoc.Close();
+                            }
+
+                        }
+                        catch
+                        {
+                            try
+                            {
+                                gDoc.Close();
+                            }
+                            catch { }
+
+                        }
+
+
+                        FilteredElementCollector collector = new FilteredElementCollector(doc);
+                        ICollection<Element> wallTypes = collector.OfClass(typeof(WallType)).ToElements();
+                        foreach (Element e in wallTypes)
+                        {
+                            Element ee = e as Element;
+                            WallType f = ee as WallType;
+                            if (f.Name == name)
+                            {
+                                F2 = f;
+                                break;
+                            }
+
+                        }
+
+
+                        if (F2 != null)
+                        {
+
+
+                            Transaction tss = new Transaction(doc);
+                            tss.Start("copyFamily");
+                            tss.Commit();
+
+
+                            SetForegroundWindow(m_IntPtr); //把窗口调到最前端
+                            byte[] buffer = Encoding.ASCII.GetBytes("wa");
+                            for (int i = 0; i < buffer.Length; i++)
+                            {
+                                SendMessage(m_IntPtr, WM_CHAR, buffer[i], 0);
+
+                            }
+                        }
+
+                    }
+
+                    IC.IniWriteValue("CONFIG", "CLOSE", "0");
+                }
+            }
+            catch
+            {
+                uiapp.Idling -= idleUpdate;
+                IC.IniWriteValue("CONFIG", "CLOSE", "0");
+                path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+                DirectoryInfo DF2 = new DirectoryInfo(path + @"\");
+                FileInfo[] Files2 = DF2.GetFiles();
+                foreach (FileInfo fi1 in Files2)
+                {
+                    FileInfo fiInfo = fi1;
+
+                    if (!fiInfo.Name.Contains("系统墙族类型"))
+                    {
+
+                        string filePath = path + @"\" + fiInfo.Name;
+                        File.Delete(filePath);
+                    }
+
+                }
+            }
+
+        }
+
+
+
+    }
+
+}
