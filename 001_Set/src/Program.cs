@@ -11,7 +11,7 @@ namespace Set
         static void Main(string[] args)
         {
             Assembly curAssembly = Assembly.GetExecutingAssembly();
-            String curPath = curAssembly.Location.Remove(curAssembly.Location.LastIndexOf("\\"));
+            String curPath = System.IO.Path.GetDirectoryName(curAssembly.Location);
             try
             {
                 Boolean is64 = Environment.Is64BitOperatingSystem;

@@ -91,7 +91,7 @@ namespace LoadCanInsertedFamily
                     if (!isWinFormDemoExists)
                     {
                         Assembly a = Assembly.GetExecutingAssembly();
-                        string revitDirectory = a.Location.Remove(a.Location.LastIndexOf("\\"));
+                        string revitDirectory = System.IO.Path.GetDirectoryName(a.Location);
 
                         string Collection = revitDirectory + @"\Browser\Collection.exe";
                         Process myprocess = Process.Start(@Collection);
@@ -243,7 +243,7 @@ namespace LoadCanInsertedFamily
                     else            //自动放置墙
                     {
                         Assembly a = Assembly.GetExecutingAssembly();
-                        string revitDirectory = a.Location.Remove(a.Location.LastIndexOf("\\"));
+                        string revitDirectory = System.IO.Path.GetDirectoryName(a.Location);
                         string path = revitDirectory + @"\Browser\rvt\系统墙族类型.rvt";
 
 
@@ -428,7 +428,7 @@ namespace LoadCanInsertedFamily
                             break;
                         }
                     }
-                    string revitDirectory = a.Location.Remove(a.Location.LastIndexOf("\\"));
+                    string revitDirectory = System.IO.Path.GetDirectoryName(a.Location);
 
                     string Collection = revitDirectory + @"\Browser\WinFormDemo.exe";
                     Process myprocess = Process.Start(@Collection);
@@ -596,7 +596,7 @@ namespace LoadCanInsertedFamily
                     else            //自动放置墙
                     {
                         Assembly a = Assembly.GetExecutingAssembly();
-                        string revitDirectory = a.Location.Remove(a.Location.LastIndexOf("\\"));
+                        string revitDirectory = System.IO.Path.GetDirectoryName(a.Location);
                         string path = revitDirectory + @"\Browser\rvt\系统墙族类型.rvt";
 
 

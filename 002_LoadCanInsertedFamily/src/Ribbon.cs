@@ -242,7 +242,7 @@ namespace LoadCanInsertedFamily
                     }
                 }
                 Assembly a = Assembly.GetExecutingAssembly();
-                string strpath = a.Location.Remove(a.Location.LastIndexOf("\\"));
+                string strpath = System.IO.Path.GetDirectoryName(a.Location);
                 string strCmdPath = strpath + @"\Browser\WinFormDemo.exe";
                 Process p = Process.Start(strCmdPath);
                 if (p != null)
@@ -400,7 +400,7 @@ namespace LoadCanInsertedFamily
                     {
 
                         Assembly assembly = Assembly.GetExecutingAssembly();
-                        string strpath = assembly.Location.Remove(assembly.Location.LastIndexOf("\\"));
+                        string strpath = System.IO.Path.GetDirectoryName(assembly.Location);
                         string strCmdPath = strpath + @"\Browser\rvt\系统墙族类型.rvt";
 
 

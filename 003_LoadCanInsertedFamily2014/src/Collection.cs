@@ -122,12 +122,12 @@ namespace LoadCanInsertedFamily_2014
                     }
                     if (!b)
                     {
-                        // Derives the add-in folder by cutting the assembly path at its last
-                        // backslash. Example: D:\Tools\Lib.dll gives D:\Tools, so the target is
+                        // Derives the add-in folder as the directory of the assembly path.
+                        // Example: D:\Tools\Lib.dll gives D:\Tools, so the target is
                         // D:\Tools\Browser\Collection.exe.
                         var that = System.Reflection.Assembly.GetExecutingAssembly();
                         string thatPath = that.Location;
-                        string ApplicationRootPath = thatPath.Remove(thatPath.LastIndexOf("\\"));
+                        string ApplicationRootPath = System.IO.Path.GetDirectoryName(thatPath);
                         string Browser_path = ApplicationRootPath + @"\Browser\Collection.exe";
                         System.Diagnostics.Process file = System.Diagnostics.Process.Start(Browser_path);
                         // Idle polling is attached only when Process.Start hands back a process
@@ -329,7 +329,7 @@ namespace LoadCanInsertedFamily_2014
                         // 方便起见，直接用Location属性获取dll路径，其他寻找相对location的文件夹都是事先确定好的不会变
                         var thatPath = that.Location;
                         // 获得dll所在的目录（文件夹）的目录路径！也就是xxx，父目录
-                        string ApplicationRootPath = thatPath.Remove(thatPath.LastIndexOf("\\"));
+                        string ApplicationRootPath = System.IO.Path.GetDirectoryName(thatPath);
                         // Fallback template next to the add-in; the download folder's copy at
                         // familyPath is tried first.
                         string path = ApplicationRootPath + @"\Browser\rvt\系统墙族类型.rvt";

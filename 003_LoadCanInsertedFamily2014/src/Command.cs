@@ -135,7 +135,7 @@ namespace LoadCanInsertedFamily_2014
                     // 方便起见，直接用Location属性获取dll路径，其他寻找相对location的文件夹都是事先确定好的不会变
                     var thatPath = that.Location;
                     // 获得dll所在的目录（文件夹）的目录路径！也就是xxx，父目录
-                    string ApplicationRootPath = thatPath.Remove(thatPath.LastIndexOf("\\"));
+                    string ApplicationRootPath = System.IO.Path.GetDirectoryName(thatPath);
                     string Browser_path = ApplicationRootPath + @"\Browser\WinFormDemo.exe";
                     System.Diagnostics.Process file = System.Diagnostics.Process.Start(Browser_path);
                     // Process.Start can return null when no new process is started, and in that
@@ -333,7 +333,7 @@ namespace LoadCanInsertedFamily_2014
                         // 方便起见，直接用Location属性获取dll路径，其他寻找相对location的文件夹都是事先确定好的不会变
                         var thatPath = that.Location;
                         // 获得dll所在的目录（文件夹）的目录路径！也就是xxx，父目录
-                        string ApplicationRootPath = thatPath.Remove(thatPath.LastIndexOf("\\"));
+                        string ApplicationRootPath = System.IO.Path.GetDirectoryName(thatPath);
                         // The template shipped beside the add-in is used only when the download
                         // folder has no copy of its own.
                         string path = ApplicationRootPath + @"\Browser\rvt\系统墙族类型.rvt";

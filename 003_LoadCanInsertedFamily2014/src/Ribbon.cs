@@ -140,7 +140,7 @@ namespace LoadCanInsertedFamily_2014
         {
             //获得当前的文件路径， 及控制插件额加载
             Assembly thisAssemblyPath = Assembly.GetExecutingAssembly();
-            string strFolderPath = thisAssemblyPath.Location.Remove(thisAssemblyPath.Location.LastIndexOf("\\"));
+            string strFolderPath = System.IO.Path.GetDirectoryName(thisAssemblyPath.Location);
 
             //创建一个帮助类   以便于后面的文章教程引用
             ContextualHelp ch = new ContextualHelp(ContextualHelpType.Url, "http://www.garvovel.example/topic/garvovel+Help"); 
@@ -258,7 +258,7 @@ namespace LoadCanInsertedFamily_2014
                 }
                 //打开一个新的
                 Assembly thisAssemblyPath = Assembly.GetExecutingAssembly();
-                string strFolderPath = thisAssemblyPath.Location.Remove(thisAssemblyPath.Location.LastIndexOf("\\"));
+                string strFolderPath = System.IO.Path.GetDirectoryName(thisAssemblyPath.Location);
                 string filepath = strFolderPath + "\\Browser\\WinFormDemo.exe";
                 Process p = Process.Start(filepath);
                 if (p != null)
@@ -422,7 +422,7 @@ namespace LoadCanInsertedFamily_2014
                     else
                     {
                         Assembly m_assemblytest = Assembly.GetExecutingAssembly();
-                        string strFolderPathtest = m_assemblytest.Location.Remove(m_assemblytest.Location.LastIndexOf("\\"));
+                        string strFolderPathtest = System.IO.Path.GetDirectoryName(m_assemblytest.Location);
 
 
                         string SystemFilePath = strFolderPathtest + "\\Browser\\rvt\\系统墙族类型.rvt";

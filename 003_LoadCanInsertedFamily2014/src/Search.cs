@@ -70,7 +70,7 @@ namespace LoadCanInsertedFamily_2014
                         }
                     }
                     Assembly a = Assembly.GetExecutingAssembly();
-                    string addinFolder = a.Location.Remove(a.Location.LastIndexOf(@"\"));
+                    string addinFolder = System.IO.Path.GetDirectoryName(a.Location);
                     string open = addinFolder + @"\Browser\WinFormDemo.exe";
                     Process Process2 = Process.Start(open);
                     if (Process2 != null)
@@ -138,7 +138,7 @@ namespace LoadCanInsertedFamily_2014
 
         }
 
-        void idleUpdate(object sender, IdlingEventArgs e)
+        void idleUpdate(object sender, IdlingEventArgs args)
         {
             UIApplication uiapp = sender as UIApplication;
             UIDocument uiDoc = uiapp.ActiveUIDocument;
@@ -266,7 +266,7 @@ namespace LoadCanInsertedFamily_2014
                     else
                     {
                         Assembly a = Assembly.GetExecutingAssembly();
-                        string addinFolder = a.Location.Remove(a.Location.LastIndexOf(@"\"));
+                        string addinFolder = System.IO.Path.GetDirectoryName(a.Location);
                         string sourcePath = addinFolder + @"\Browser\rvt\" + "系统墙族类型" + ".rvt";
                         string sourcePath2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer" + @"\" + "系统墙族类型" + ".rvt";
                         WallType F1 = null;
