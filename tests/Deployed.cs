@@ -1,25 +1,113 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
-using Xunit;
+using _2014227;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-/// <summary>Base of every test class: the parts are loaded from out/, the folder laid out as deployed.</summary>
+/// <summary>
+/// Base of the tests: a fresh ApplicationData (XDG_CONFIG_HOME), an empty config.ini, no companion window
+/// running, and a host whose active project is opened from text.
+/// </summary>
 public abstract class Deployed
 {
     public static readonly string Out = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../out"));
+    public static readonly string[] Windows = { "WinFormDemo", "Collection", "Information" };
 
-    static Deployed()
+    protected readonly string AppData = Path.Combine(Path.GetTempPath(), "appdata-" + Guid.NewGuid().ToString("N"));
+    protected readonly INIClass Config = new INIClass("config.ini", "Browser");
+    protected readonly UIApplication App = new UIApplication(new Application());
+
+    protected Deployed()
     {
-        AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        foreach (string name in new[] { "BROWSER_DOWNLOAD", "BROWSER_FOLDER", "BROWSER_NAME", "BROWSER_SUFFIX", "BROWSER_WAIT" })
         {
-            string file = Path.Combine(Out, new AssemblyName(args.Name).Name + ".dll");
-            return File.Exists(file) ? Assembly.LoadFrom(file) : null;
-        };
+            Environment.SetEnvironmentVariable(name, null);
+        }
+        foreach (Process process in Process.GetProcesses().Where(p => Windows.Contains(p.ProcessName)))
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+        File.Delete(Config.FilePath);
+        Online(true);
+    }
+
+    protected Document Project
+    {
+        get { return App.ActiveUIDocument.Document; }
+    }
+
+    /// <summary>Writes a document file of "Kind: Name" lines.</summary>
+    protected string Write(string fileName, params string[] lines)
+    {
+        string path = Path.Combine(AppData, "files", fileName);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    protected Document OpenProject(params string[] lines)
+    {
+        return App.OpenAndActivateDocument(Write("project.rvt", lines)).Document;
+    }
+
+    /// <summary>The user's choice in the companion window, given in its environment.</summary>
+    protected void Choose(string download, string folder, string name, string suffix, int wait = 0)
+    {
+        Environment.SetEnvironmentVariable("BROWSER_DOWNLOAD", download);
+        Environment.SetEnvironmentVariable("BROWSER_FOLDER", download == null ? null : Path.Combine(AppData, folder));
+        Environment.SetEnvironmentVariable("BROWSER_NAME", name);
+        Environment.SetEnvironmentVariable("BROWSER_SUFFIX", suffix);
+        Environment.SetEnvironmentVariable("BROWSER_WAIT", wait.ToString());
+    }
+
+    protected Result Run(IExternalCommand command)
+    {
+        string message = "";
+        return command.Execute(new ExternalCommandData { Application = App }, ref message, new ElementSet());
+    }
+
+    /// <summary>Raises Idling about every 100 ms until done() or a time-out; false on time-out.</summary>
+    protected bool IdleUntil(Func<bool> done, int seconds = 20)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (DateTime.Now < end)
+        {
+            App.RaiseIdling();
+            if (done())
+            {
+                return true;
+            }
+            Thread.Sleep(100);
+        }
+        return false;
+    }
+
+    protected static bool Running(string window)
+    {
+        return Process.GetProcesses().Any(p => p.ProcessName == window);
+    }
+
+    protected static Process Start(string window)
+    {
+        Process process = Process.Start(Path.Combine(Out, "Browser", window + ".exe"));
+        for (int i = 0; i < 50 && !Running(window); i++)
+        {
+            Thread.Sleep(100);
+        }
+        return process;
+    }
+
+    protected T[] Elements<T>() where T : Element
+    {
+        return Project.Elements.OfType<T>().ToArray();
     }
 
     /// <summary>Points the connection check (through the proxy setting) at a port that answers 200, or at a closed one.</summary>

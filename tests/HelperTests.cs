@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using _2014227;
 using Xunit;
@@ -8,7 +9,7 @@ public class HelperTests : Deployed
     public void IniReadsAndWritesByTheRules()
     {
         INIClass ini = new INIClass("rules.ini", "tests");
-        Assert.Equal(Path.Combine(Out, "tests", "rules.ini"), ini.FilePath);
+        Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tests", "rules.ini"), ini.FilePath);
         File.Delete(ini.FilePath);
         Assert.Equal("", ini.IniReadValue("CONFIG", "ID"));
 
