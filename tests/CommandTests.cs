@@ -9,10 +9,10 @@ using Xunit;
 /// <summary>The commands as the host calls them: Execute, then Idling until the companion's request is handled.</summary>
 public class CommandTests : Deployed
 {
-    private void Installed()
+    private void Installed(string folder)
     {
-        Directory.CreateDirectory(Path.Combine(AppData, "ElbeTorFamilyHelp"));
-        File.WriteAllText(Path.Combine(AppData, "ElbeTorFamilyHelp", "config.ini"), "");
+        Directory.CreateDirectory(Path.Combine(AppData, folder));
+        File.WriteAllText(Path.Combine(AppData, folder, "config.ini"), "");
     }
 
     private void DownloadFamily(string folder)
@@ -33,11 +33,21 @@ public class CommandTests : Deployed
     [Fact]
     public void Command2014LoadsAndPlacesTheDownloadedFamily()
     {
-        Installed();
+        Installed("ElbeTorFamilyHelp");
         DownloadFamily("ElbeTor");
         Run(new LoadCanInsertedFamily_2014.Command());
         Assert.Equal("1", Config.IniReadValue("CONFIG", "F"));
         AssertFamilyPlaced("ElbeTor");
+    }
+
+    [Fact]
+    public void CommandLoadsAndPlacesTheDownloadedFamily()
+    {
+        Installed("NBimer族助手");
+        DownloadFamily("NBimer");
+        Run(new LoadCanInsertedFamily.Command());
+        Assert.Equal("1", Config.IniReadValue("CONFIG", "F"));
+        AssertFamilyPlaced("NBimer");
     }
 
     [Fact]
@@ -132,7 +142,7 @@ public class CommandTests : Deployed
     [Fact]
     public void OfflineACommandStartsNoWindowAndHooksNothing()
     {
-        Installed();
+        Installed("ElbeTorFamilyHelp");
         OpenProject();
         Online(false);
         Run(new LoadCanInsertedFamily_2014.Command());
@@ -149,5 +159,32 @@ public class CommandTests : Deployed
         Assert.True(IdleUntil(() => !App.RaiseIdling()));
         Assert.Equal("0", Config.IniReadValue("CONFIG", "CLOSE"));
         Assert.Empty(Elements<Element>());
+    }
+
+    [Fact]
+    public void InformationOpensTheWindowForTheSelectedFamily()
+    {
+        OpenProject();
+        Family family;
+        Project.LoadFamily(Write("窗.rfa", "FamilySymbol: 窗 1500"), out family);
+        App.ActiveUIDocument.PromptForFamilyInstancePlacement((FamilySymbol)Project.GetElement(family.GetFamilySymbolIds().First()));
+        App.ActiveUIDocument.Selection.SetElementIds(Elements<FamilyInstance>().Select(i => i.Id).ToList());
+        Choose(null, null, null, null, 30);
+        var old = Start("WinFormDemo");
+        Run(new LoadCanInsertedFamily.Information());
+        Assert.Equal("窗", Config.IniReadValue("CONFIG", "Name"));
+        Assert.True(old.WaitForExit(5000));
+        Assert.True(Started("Information"));
+    }
+
+    [Fact]
+    public void InformationWithNothingSelectedStartsNothing()
+    {
+        OpenProject();
+        // The message asking for a family needs a display; without one it throws.
+        Environment.SetEnvironmentVariable("DISPLAY", null);
+        Record.Exception(() => Run(new LoadCanInsertedFamily.Information()));
+        Assert.False(Started("Information"));
+        Assert.Equal("", Config.IniReadValue("CONFIG", "Name"));
     }
 }

@@ -95,13 +95,20 @@ public abstract class Deployed
         return Process.GetProcesses().Any(p => p.ProcessName == window);
     }
 
-    protected static Process Start(string window)
+    /// <summary>Whether the window is running within five seconds.</summary>
+    protected static bool Started(string window)
     {
-        Process process = Process.Start(Path.Combine(Out, "Browser", window + ".exe"));
         for (int i = 0; i < 50 && !Running(window); i++)
         {
             Thread.Sleep(100);
         }
+        return Running(window);
+    }
+
+    protected static Process Start(string window)
+    {
+        Process process = Process.Start(Path.Combine(Out, "Browser", window + ".exe"));
+        Started(window);
         return process;
     }
 

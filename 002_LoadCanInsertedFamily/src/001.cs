@@ -162,7 +162,7 @@ namespace LoadCanInsertedFamily
 
 
         }
-        private void idleUpdate(object sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
+        protected void idleUpdate(object sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
         {
             UIApplication uiApp = sender as UIApplication;
             UIDocument uidoc = uiApp.ActiveUIDocument;
