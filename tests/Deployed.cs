@@ -30,10 +30,16 @@ public abstract class Deployed
         {
             Environment.SetEnvironmentVariable(name, null);
         }
-        foreach (Process process in Process.GetProcesses().Where(p => Windows.Contains(p.ProcessName)))
+        foreach (Process process in Process.GetProcesses().Where(p => Windows.Contains(Name(p))))
         {
-            process.Kill();
-            process.WaitForExit();
+            try
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
         File.Delete(Config.FilePath);
         Online(true);
@@ -92,7 +98,20 @@ public abstract class Deployed
 
     protected static bool Running(string window)
     {
-        return Process.GetProcesses().Any(p => p.ProcessName == window);
+        return Process.GetProcesses().Any(p => Name(p) == window);
+    }
+
+    /// <summary>The process's name, or null once it has exited.</summary>
+    private static string Name(Process process)
+    {
+        try
+        {
+            return process.ProcessName;
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     /// <summary>Whether the window is running within five seconds.</summary>

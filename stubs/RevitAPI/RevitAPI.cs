@@ -357,10 +357,23 @@ namespace Autodesk.Revit.UI
             return ActiveUIDocument;
         }
 
-        /// <summary>Host part: raises Idling once; returns whether a handler is still hooked.</summary>
+        /// <summary>
+        /// Host part: raises Idling once; a handler that throws is reported and the others still run, as the host
+        /// does. Returns whether a handler is still hooked.
+        /// </summary>
         public bool RaiseIdling()
         {
-            Idling?.Invoke(this, new IdlingEventArgs());
+            foreach (EventHandler<IdlingEventArgs> handler in Idling?.GetInvocationList() ?? new Delegate[0])
+            {
+                try
+                {
+                    handler(this, new IdlingEventArgs());
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine("Idling handler failed: " + e.Message);
+                }
+            }
             return Idling != null;
         }
     }
