@@ -9,10 +9,10 @@ using Xunit;
 /// <summary>The commands as the host calls them: Execute, then Idling until the companion's request is handled.</summary>
 public class CommandTests : Deployed
 {
-    private void Installed(string folder)
+    private void Installed()
     {
-        Directory.CreateDirectory(Path.Combine(AppData, folder));
-        File.WriteAllText(Path.Combine(AppData, folder, "config.ini"), "");
+        Directory.CreateDirectory(Path.Combine(AppData, "ElbeTorFamilyHelp"));
+        File.WriteAllText(Path.Combine(AppData, "ElbeTorFamilyHelp", "config.ini"), "");
     }
 
     private void DownloadFamily(string folder)
@@ -33,7 +33,7 @@ public class CommandTests : Deployed
     [Fact]
     public void Command2014LoadsAndPlacesTheDownloadedFamily()
     {
-        Installed("ElbeTorFamilyHelp");
+        Installed();
         DownloadFamily("ElbeTor");
         Run(new LoadCanInsertedFamily_2014.Command());
         Assert.Equal("1", Config.IniReadValue("CONFIG", "F"));
@@ -43,7 +43,7 @@ public class CommandTests : Deployed
     [Fact]
     public void CommandLoadsAndPlacesTheDownloadedFamily()
     {
-        Installed("NBimer族助手");
+        Installed();
         DownloadFamily("NBimer");
         Run(new LoadCanInsertedFamily.Command());
         Assert.Equal("1", Config.IniReadValue("CONFIG", "F"));
@@ -142,7 +142,7 @@ public class CommandTests : Deployed
     [Fact]
     public void OfflineACommandStartsNoWindowAndHooksNothing()
     {
-        Installed("ElbeTorFamilyHelp");
+        Installed();
         OpenProject();
         Online(false);
         Run(new LoadCanInsertedFamily_2014.Command());

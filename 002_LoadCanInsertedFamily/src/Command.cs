@@ -38,7 +38,7 @@ namespace LoadCanInsertedFamily
                 {
                     Directory.CreateDirectory(appDataPath);
                 }
-                string configPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer族助手\config.ini";
+                string configPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\ElbeTorFamilyHelp\config.ini";
                 if (!File.Exists(configPath))
                 {
                     MessageBox.Show("未找到所需配置文件");

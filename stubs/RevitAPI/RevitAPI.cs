@@ -2,7 +2,8 @@
 // add-ins; it is not rebuilt here. This plain stand-in holds only the members the add-ins call, plus the
 // few a host needs to drive them (open a document and make it active, raise Idling, press Enter in a
 // text box). A document file is UTF-8 text, one element a line: "Kind: Name" with Kind one of WallType,
-// Group, Family, FamilySymbol (a FamilySymbol belongs to the Family line above it). Ribbon images are
+// Group, Family, FamilySymbol, FamilyInstance (the last two belong to the Family line above them; an instance
+// names its type). Ribbon images are
 // typed object, so no WPF is needed.
 using System;
 using System.Collections.Generic;
@@ -77,6 +78,10 @@ namespace Autodesk.Revit.ApplicationServices
                 else if (kind == "FamilySymbol" && family != null)
                 {
                     family.Types.Add(document.Add(new FamilySymbol(family), name));
+                }
+                else if (kind == "FamilyInstance" && family != null)
+                {
+                    document.Place(family.Types.First(t => t.Name == name));
                 }
                 else if (kind == "WallType")
                 {
