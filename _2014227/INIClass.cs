@@ -10,12 +10,12 @@ namespace _2014227
     /// </summary>
     public class INIClass
     {
-        public string FilePath;
+        private readonly string filePath;
 
         public INIClass(string fileName, string folder)
         {
             string addinFolder = Path.GetDirectoryName(typeof(INIClass).Assembly.Location);
-            FilePath = Path.Combine(Path.Combine(addinFolder, folder), fileName);
+            filePath = Path.Combine(Path.Combine(addinFolder, folder), fileName);
         }
 
         /// <summary>
@@ -23,12 +23,12 @@ namespace _2014227
         /// </summary>
         public string IniReadValue(string section, string key)
         {
-            if (!File.Exists(FilePath))
+            if (!File.Exists(filePath))
             {
                 return "";
             }
             string current = null;
-            foreach (string line in File.ReadAllLines(FilePath))
+            foreach (string line in File.ReadAllLines(filePath))
             {
                 string text = line.Trim();
                 if (text.StartsWith("[") && text.EndsWith("]"))
@@ -49,7 +49,7 @@ namespace _2014227
         /// </summary>
         public void IniWriteValue(string section, string key, string value)
         {
-            List<string> lines = File.Exists(FilePath) ? new List<string>(File.ReadAllLines(FilePath)) : new List<string>();
+            List<string> lines = File.Exists(filePath) ? new List<string>(File.ReadAllLines(filePath)) : new List<string>();
             string current = null;
             int sectionEnd = -1;
             for (int i = 0; i < lines.Count; i++)
@@ -68,7 +68,7 @@ namespace _2014227
                     if (text.Contains("=") && SameName(text.Remove(text.IndexOf('=')).Trim(), key))
                     {
                         lines[i] = key + "=" + value;
-                        File.WriteAllLines(FilePath, lines.ToArray());
+                        File.WriteAllLines(filePath, lines.ToArray());
                         return;
                     }
                     if (text.Length > 0)
@@ -83,8 +83,8 @@ namespace _2014227
                 sectionEnd = lines.Count;
             }
             lines.Insert(sectionEnd, key + "=" + value);
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllLines(FilePath, lines.ToArray());
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+            File.WriteAllLines(filePath, lines.ToArray());
         }
 
         private static bool SameName(string a, string b)

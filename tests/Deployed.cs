@@ -21,6 +21,7 @@ public abstract class Deployed
 
     protected readonly string AppData = Path.Combine(Path.GetTempPath(), "appdata-" + Guid.NewGuid().ToString("N"));
     protected readonly INIClass Config = new INIClass("config.ini", "Browser");
+    protected readonly string ConfigFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Browser", "config.ini");
     protected readonly UIApplication App = new UIApplication(new Application());
 
     protected Deployed()
@@ -41,7 +42,7 @@ public abstract class Deployed
             {
             }
         }
-        File.Delete(Config.FilePath);
+        File.Delete(ConfigFile);
         Online(true);
     }
 

@@ -9,8 +9,8 @@ public class HelperTests : Deployed
     public void IniReadsAndWritesByTheRules()
     {
         INIClass ini = new INIClass("rules.ini", "tests");
-        Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tests", "rules.ini"), ini.FilePath);
-        File.Delete(ini.FilePath);
+        string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tests", "rules.ini");
+        File.Delete(file);
         Assert.Equal("", ini.IniReadValue("CONFIG", "ID"));
 
         ini.IniWriteValue("CONFIG", "ID", "7");
@@ -18,7 +18,7 @@ public class HelperTests : Deployed
         ini.IniWriteValue("OTHER", "F", "9");
         ini.IniWriteValue("CONFIG", "F", "3");
         ini.IniWriteValue("CONFIG", "keyword", "门 door");
-        Assert.Equal(new[] { "[CONFIG]", "ID=7", "F=3", "keyword=门 door", "[OTHER]", "F=9" }, File.ReadAllLines(ini.FilePath));
+        Assert.Equal(new[] { "[CONFIG]", "ID=7", "F=3", "keyword=门 door", "[OTHER]", "F=9" }, File.ReadAllLines(file));
 
         Assert.Equal("3", ini.IniReadValue("CONFIG", "F"));
         Assert.Equal("9", ini.IniReadValue("OTHER", "F"));

@@ -18,6 +18,7 @@ namespace Browser
         static void Main()
         {
             string self = Process.GetCurrentProcess().MainModule.FileName;
+            // An absolute folder names config.ini beside this executable itself.
             INIClass config = new INIClass("config.ini", Path.GetDirectoryName(self));
             Console.WriteLine("{0}: F={1} keyword={2} Name={3}", Path.GetFileNameWithoutExtension(self),
                 config.IniReadValue("CONFIG", "F"), config.IniReadValue("CONFIG", "keyword"), config.IniReadValue("CONFIG", "Name"));

@@ -23,8 +23,7 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -116,7 +115,6 @@ namespace Autodesk.Revit.DB
     {
         public string Name { get; internal set; }
         public ElementId Id { get; internal set; }
-        public Document Document { get; internal set; }
     }
 
     public class ElementType : Element { }
@@ -171,7 +169,6 @@ namespace Autodesk.Revit.DB
         {
             element.Name = name;
             element.Id = new ElementId(nextId++);
-            element.Document = this;
             elements.Add(element);
             return element;
         }
