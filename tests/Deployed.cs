@@ -14,7 +14,7 @@ using Autodesk.Revit.UI;
 /// Base of the tests: a fresh ApplicationData (XDG_CONFIG_HOME), an empty config.ini, no companion window
 /// running, and a host whose active project is opened from text.
 /// </summary>
-public abstract class Deployed
+public abstract class Deployed : IDisposable
 {
     public static readonly string Out = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../out"));
     public static readonly string[] Windows = { "WinFormDemo", "Collection", "Information" };
@@ -31,6 +31,14 @@ public abstract class Deployed
         {
             Environment.SetEnvironmentVariable(name, null);
         }
+        Dispose();
+        File.Delete(ConfigFile);
+        Online(true);
+    }
+
+    /// <summary>Ends the companion windows still running.</summary>
+    public void Dispose()
+    {
         foreach (Process process in Process.GetProcesses().Where(p => Windows.Contains(Name(p))))
         {
             try
@@ -42,8 +50,6 @@ public abstract class Deployed
             {
             }
         }
-        File.Delete(ConfigFile);
-        Online(true);
     }
 
     protected Document Project
