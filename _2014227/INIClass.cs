@@ -31,11 +31,11 @@ namespace _2014227
             foreach (string line in File.ReadAllLines(filePath))
             {
                 string text = line.Trim();
-                if (text.StartsWith("[") && text.EndsWith("]"))
+                if (Header(text) != null)
                 {
-                    current = text.Substring(1, text.Length - 2).Trim();
+                    current = Header(text);
                 }
-                else if (SameName(current, section) && text.Contains("=") && SameName(text.Remove(text.IndexOf('=')).Trim(), key))
+                else if (SameName(current, section) && IsKey(text, key))
                 {
                     return text.Substring(text.IndexOf('=') + 1).Trim();
                 }
@@ -55,9 +55,9 @@ namespace _2014227
             for (int i = 0; i < lines.Count; i++)
             {
                 string text = lines[i].Trim();
-                if (text.StartsWith("[") && text.EndsWith("]"))
+                if (Header(text) != null)
                 {
-                    current = text.Substring(1, text.Length - 2).Trim();
+                    current = Header(text);
                     if (SameName(current, section))
                     {
                         sectionEnd = i + 1;
@@ -65,7 +65,7 @@ namespace _2014227
                 }
                 else if (SameName(current, section))
                 {
-                    if (text.Contains("=") && SameName(text.Remove(text.IndexOf('=')).Trim(), key))
+                    if (IsKey(text, key))
                     {
                         lines[i] = key + "=" + value;
                         File.WriteAllLines(filePath, lines.ToArray());
@@ -85,6 +85,17 @@ namespace _2014227
             lines.Insert(sectionEnd, key + "=" + value);
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             File.WriteAllLines(filePath, lines.ToArray());
+        }
+
+        /// <summary>The section name of a "[SECTION]" line, else null.</summary>
+        private static string Header(string text)
+        {
+            return text.StartsWith("[") && text.EndsWith("]") ? text.Substring(1, text.Length - 2).Trim() : null;
+        }
+
+        private static bool IsKey(string text, string key)
+        {
+            return text.Contains("=") && SameName(text.Remove(text.IndexOf('=')).Trim(), key);
         }
 
         private static bool SameName(string a, string b)
