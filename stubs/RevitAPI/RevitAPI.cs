@@ -1,10 +1,9 @@
 // STAND-IN for the Revit API (RevitAPI.dll / RevitAPIUI.dll). Revit is the host program that loads the
 // add-ins; it is not rebuilt here. This plain stand-in holds only the members the add-ins call, plus the
-// few a host needs to drive them (open a document and make it active, raise Idling, press Enter in a
-// text box). A document file is UTF-8 text, one element a line: "Kind: Name" with Kind one of WallType,
-// Group, Family, FamilySymbol, FamilyInstance (the last two belong to the Family line above them; an instance
-// names its type). Ribbon images are
-// typed object, so no WPF is needed.
+// few a host needs to drive them (open a document and make it active, raise Idling and tell whether it is
+// hooked, press Enter in a text box). A document file is UTF-8 text, one element a line: "Kind: Name" with
+// Kind one of WallType, Group, Family, FamilySymbol, FamilyInstance (the last two belong to the Family line
+// above them; an instance names its type). Ribbon images are typed object, so no WPF is needed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -351,6 +350,9 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; private set; }
 
         public event EventHandler<IdlingEventArgs> Idling;
+
+        /// <summary>Host part: whether an Idling handler is hooked.</summary>
+        public bool IdlingHooked => Idling != null;
 
         /// <summary>Host part: opens a project and makes it the active document.</summary>
         public UIDocument OpenAndActivateDocument(string filePath)
