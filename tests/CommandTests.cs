@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -18,6 +19,10 @@ public class CommandTests : Deployed
     private void DownloadFamily(string folder)
     {
         OpenProject("WallType: 常规 - 200mm");
+        // The download folder also holds the wall-type template and an older group download.
+        Directory.CreateDirectory(Path.Combine(AppData, folder));
+        File.WriteAllText(Path.Combine(AppData, folder, "系统墙族类型.rvt"), "WallType: 砖墙 - 240mm");
+        File.WriteAllText(Path.Combine(AppData, folder, "会议室_1.rvt"), "Group: 会议室");
         Choose(Write("门.rfa", "FamilySymbol: 门 900", "FamilySymbol: 门 1200"), folder, "门", "rfa");
     }
 
@@ -106,10 +111,7 @@ public class CommandTests : Deployed
         Choose(null, null, null, null, 30);
         var old = Start("WinFormDemo");
         DownloadFamily(folder);
-        object ribbon = Activator.CreateInstance(ribbonType, true);
-        Autodesk.Revit.UI.TextBox box = new Autodesk.Revit.UI.TextBox { Value = "门" };
-        box.EnterPressed += (EventHandler<TextBoxEnterPressedEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<TextBoxEnterPressedEventArgs>), ribbon, "SetValue");
-        box.PressEnter(App);
+        Open(ribbonType.FullName);
 
         Assert.True(old.WaitForExit(5000));
         Assert.Equal("门", Config.IniReadValue("CONFIG", "keyword"));
@@ -127,6 +129,75 @@ public class CommandTests : Deployed
     public void SearchBox2014StartsANewWindowAndPlacesItsDownload()
     {
         StartsANewWindowAndPlacesItsDownload(typeof(LoadCanInsertedFamily_2014.Search).Assembly.GetType("LoadCanInsertedFamily_2014.Ribbon"), "ElbeTor");
+    }
+
+    /// <summary>Runs the command, or presses Enter with 门 in the search box of the ribbon, of that class.</summary>
+    private void Open(string type)
+    {
+        object opened = Activator.CreateInstance((typeof(LoadCanInsertedFamily.Search).Assembly.GetType(type) ?? typeof(LoadCanInsertedFamily_2014.Search).Assembly.GetType(type)), true);
+        if (opened is IExternalCommand command)
+        {
+            Run(command);
+            return;
+        }
+        Autodesk.Revit.UI.TextBox box = new Autodesk.Revit.UI.TextBox { Value = "门" };
+        box.EnterPressed += (EventHandler<TextBoxEnterPressedEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<TextBoxEnterPressedEventArgs>), opened, "SetValue");
+        box.PressEnter(App);
+    }
+
+    [Theory]
+    [InlineData("LoadCanInsertedFamily.Collection", "NBimer")]
+    [InlineData("LoadCanInsertedFamily.Search", "NBimer")]
+    [InlineData("LoadCanInsertedFamily.Ribbon", "NBimer")]
+    [InlineData("LoadCanInsertedFamily_2014.Command", "ElbeTor")]
+    [InlineData("LoadCanInsertedFamily_2014.Collection", "ElbeTor")]
+    [InlineData("LoadCanInsertedFamily_2014.Search", "NBimer")]
+    [InlineData("LoadCanInsertedFamily_2014.Ribbon", "ElbeTor")]
+    public void ADownloadWaitsForAProjectToBeOpen(string type, string folder)
+    {
+        Installed();
+        Choose(Write("门.rfa"), folder, "门", "rfa");
+        Open(type);
+        TextWriter host = Console.Error;
+        StringWriter reported = new StringWriter();
+        Console.SetError(reported);
+        try
+        {
+            Assert.False(IdleUntil(() => reported.ToString() != "", 3));
+        }
+        finally
+        {
+            Console.SetError(host);
+        }
+        OpenProject();
+        Assert.True(IdleUntil(() => Elements<FamilyInstance>().Any()));
+    }
+
+    [Theory]
+    [InlineData("LoadCanInsertedFamily.Collection")]
+    [InlineData("LoadCanInsertedFamily.Ribbon")]
+    public void AFailedRequestIsClearedOnce(string type)
+    {
+        OpenProject();
+        Choose(null, null, "门", "rfa");
+        Open(type);
+        Assert.True(IdleUntil(() => Config.IniReadValue("CONFIG", "CLOSE") == "0"));
+        Assert.Empty(Elements<Element>());
+    }
+
+    [Theory]
+    [InlineData("LoadCanInsertedFamily.Search")]
+    [InlineData("LoadCanInsertedFamily_2014.Search")]
+    public void SearchClosesADownloadThatLacksTheGroup(string type)
+    {
+        OpenProject("Group: 旧组");
+        Choose(Write("会议室_12.rvt", "Group: 大厅"), "NBimer", "会议室", ".rvt");
+        List<string> closed = new List<string>();
+        App.Application.ControlledApplication.DocumentClosing += (sender, e) => closed.Add(e.Document.PathName);
+        Open(type);
+        Assert.True(IdleUntil(() => Config.IniReadValue("CONFIG", "CLOSE") == "0"));
+        Assert.Contains(closed, path => path.Contains("会议室_12"));
+        Assert.Single(Elements<Group>());
     }
 
     [Fact]

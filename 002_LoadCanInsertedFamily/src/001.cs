@@ -46,6 +46,8 @@ namespace LoadCanInsertedFamily
         [DllImport("user32.DLL", EntryPoint = "ShowWindow")]
 
         private static extern bool ShowWindow(IntPtr handler, int nCmdShow);//设置窗口的显示状态
+        // The Idling handler of the last run, unhooked by the next run so that handlers don't pile up.
+        protected static EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> hookedIdleUpdate;
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             //网络是否联通
@@ -88,6 +90,8 @@ namespace LoadCanInsertedFamily
                             }
                         }
                     }
+                    commandData.Application.Idling -= hookedIdleUpdate;
+                    hookedIdleUpdate = idleUpdate;
                     if (!isWinFormDemoExists)
                     {
                         Assembly a = Assembly.GetExecutingAssembly();
@@ -108,9 +112,9 @@ namespace LoadCanInsertedFamily
                     }
 
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message);
                 }
             }
             return Result.Succeeded;
@@ -130,7 +134,7 @@ namespace LoadCanInsertedFamily
                 {
                     if (!NextFile.Name.Contains("系统墙族类型"))
                     {
-                        if (NextFile.Name.Contains("_"))
+                        if (NextFile.Name.Contains("_") && NextFile.Name.EndsWith(".rvt"))
                         {
 
 
@@ -166,6 +170,7 @@ namespace LoadCanInsertedFamily
         {
             UIApplication uiApp = sender as UIApplication;
             UIDocument uidoc = uiApp.ActiveUIDocument;
+            if (uidoc == null) return;
             Document doc = uidoc.Document;
             Document doc2 = null;
             //定义族
@@ -194,6 +199,7 @@ namespace LoadCanInsertedFamily
 
                             foreach (FileInfo NextFile in fileInfo)
                             {
+                                if (!NextFile.Name.EndsWith(".rfa")) continue;
                                 string fname = NextFile.Name.Replace(".rfa", "");
                                 FamilyName = fname;
                                 appDataPath = appDataPath + "\\" + fname + ".rfa";
@@ -214,7 +220,8 @@ namespace LoadCanInsertedFamily
 
                         catch
                         {
-
+                            t.RollBack();
+                            throw;
                         }
                         t.Commit();
                         uidoc.PromptForFamilyInstancePlacement(familySymbol);
@@ -224,7 +231,7 @@ namespace LoadCanInsertedFamily
 
                         foreach (FileInfo NextFile in fileInfo111)
                         {
-                            if (NextFile.Name.Contains("rfa"))
+                            if (NextFile.Name.EndsWith(".rfa"))
                             {
 
                                 string fname11 = NextFile.Name.Replace(".rfa", "");
@@ -292,7 +299,7 @@ namespace LoadCanInsertedFamily
 
                                 }
 
-                                Transaction t3 = new Transaction(doc);
+                                using Transaction t3 = new Transaction(doc);
                                 t3.Start("copyFamily");
                                 IList<ElementId> ids = new List<ElementId>();
                                 ids.Add(sym.Id);
@@ -326,6 +333,7 @@ namespace LoadCanInsertedFamily
                             t4.Start("copyFamily");
                             doc.SetDefaultElementTypeId(ElementTypeGroup.WallType, sym2.Id);
                             t4.Commit();
+                            m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr); ;
 
                             byte[] OpenText = System.Text.Encoding.ASCII.GetBytes("wa");
@@ -350,6 +358,7 @@ namespace LoadCanInsertedFamily
 
             catch
             {
+                Config.IniWriteValue("CONFIG", "CLOSE", "0");
                 try { doc2.Close(); }
                 catch { }
                 appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
@@ -398,6 +407,7 @@ namespace LoadCanInsertedFamily
         int wParam,    // first message parameter
         int lParam     // second message parameter
         );
+        private static EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> hookedIdleUpdate;
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             //网络是否联通
@@ -432,14 +442,16 @@ namespace LoadCanInsertedFamily
 
                     string Collection = revitDirectory + @"\Browser\WinFormDemo.exe";
                     Process myprocess = Process.Start(@Collection);
+                    commandData.Application.Idling -= hookedIdleUpdate;
+                    hookedIdleUpdate = idleUpdate;
                     if (myprocess != null)
                     {
                         commandData.Application.Idling += idleUpdate;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message);
                 }
             }
             return Result.Succeeded;
@@ -453,46 +465,57 @@ namespace LoadCanInsertedFamily
             Transaction trans = new Transaction(doc, "加载");
             trans.Start();
 
-            appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
-            DirectoryInfo folder = new DirectoryInfo(appDataPath + "\\");
-            FileInfo[] fileInfo = folder.GetFiles();
-
-            foreach (FileInfo NextFile in fileInfo)
+            try
             {
-                if (!NextFile.Name.Contains("系统墙族类型"))
-                {
-                    string fname = NextFile.Name.Replace(".rvt", "");
+                appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+                DirectoryInfo folder = new DirectoryInfo(appDataPath + "\\");
+                FileInfo[] fileInfo = folder.GetFiles();
 
-                    appDataPath = appDataPath + "\\" + fname + ".rvt";
-                    doc2 = doc.Application.OpenDocumentFile(appDataPath);
-                    FilteredElementCollector collector = new FilteredElementCollector(doc2);
-                    ICollection<Element> collection = collector.OfClass(typeof(Group)).ToElements();
-                    foreach (Element ec in collection)
+                foreach (FileInfo NextFile in fileInfo)
+                {
+                    if (!NextFile.Name.Contains("系统墙族类型"))
                     {
-                        Group item = ec as Group;
-                        if (item.Name == name)
+                        string fname = NextFile.Name.Replace(".rvt", "");
+
+                        appDataPath = appDataPath + "\\" + fname + ".rvt";
+                        doc2 = doc.Application.OpenDocumentFile(appDataPath);
+                        FilteredElementCollector collector = new FilteredElementCollector(doc2);
+                        ICollection<Element> collection = collector.OfClass(typeof(Group)).ToElements();
+                        foreach (Element ec in collection)
                         {
-                            group = item;
-                            break;
+                            Group item = ec as Group;
+                            if (item.Name == name)
+                            {
+                                group = item;
+                                break;
+                            }
+
+
                         }
 
+                        IList<ElementId> ids = new List<ElementId>();
+                        ids.Add(group.Id);
 
+                        ElementTransformUtils.CopyElements(doc2, ids, doc, null, new CopyPasteOptions());
+                        doc2.Close();
+                        break;
                     }
-
-                    IList<ElementId> ids = new List<ElementId>();
-                    ids.Add(group.Id);
-
-                    ElementTransformUtils.CopyElements(doc2, ids, doc, null, new CopyPasteOptions());
-                    doc2.Close();
-                    break;
                 }
+                trans.Commit();
             }
-            trans.Commit();
+            catch
+            {
+                trans.RollBack();
+                try { doc2.Close(); }
+                catch { }
+                throw;
+            }
         }
         private void idleUpdate(object sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
         {
             UIApplication uiApp = sender as UIApplication;
             UIDocument uidoc = uiApp.ActiveUIDocument;
+            if (uidoc == null) return;
             Document doc = uidoc.Document;
             Document doc2 = null;
             //定义族
@@ -530,6 +553,7 @@ namespace LoadCanInsertedFamily
 
                             foreach (FileInfo NextFile in fileInfo)
                             {
+                                if (!NextFile.Name.EndsWith(".rfa")) continue;
                                 string fname = NextFile.Name.Replace(".rfa", "");
                                 FamilyName = fname;
                                 appDataPath = appDataPath + "\\" + fname + ".rfa";
@@ -550,7 +574,8 @@ namespace LoadCanInsertedFamily
 
                         catch
                         {
-
+                            t.RollBack();
+                            throw;
                         }
                         t.Commit();
                         uidoc.PromptForFamilyInstancePlacement(familySymbol);
@@ -560,7 +585,7 @@ namespace LoadCanInsertedFamily
 
                         foreach (FileInfo NextFile in fileInfo111)
                         {
-                            if (NextFile.Name.Contains("rfa"))
+                            if (NextFile.Name.EndsWith(".rfa"))
                             {
 
                                 string fname11 = NextFile.Name.Replace(".rfa", "");
@@ -645,7 +670,7 @@ namespace LoadCanInsertedFamily
 
                                 }
 
-                                Transaction t3 = new Transaction(doc);
+                                using Transaction t3 = new Transaction(doc);
                                 t3.Start("copyFamily");
                                 IList<ElementId> ids = new List<ElementId>();
                                 ids.Add(sym.Id);
@@ -679,6 +704,7 @@ namespace LoadCanInsertedFamily
                             t4.Start("copyFamily");
                             doc.SetDefaultElementTypeId(ElementTypeGroup.WallType, sym2.Id);
                             t4.Commit();
+                            m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr); ;
 
                             byte[] OpenText = System.Text.Encoding.ASCII.GetBytes("wa");
@@ -710,8 +736,12 @@ namespace LoadCanInsertedFamily
                 {
                     if (!NextFile.Name.Contains("系统墙族类型"))
                     {
-                        string fname112 = appDataPath + "\\" + NextFile.Name;
-                        File.Delete(fname112);
+                        try
+                        {
+                            string fname112 = appDataPath + "\\" + NextFile.Name;
+                            File.Delete(fname112);
+                        }
+                        catch { }
                     }
                 }
             }

@@ -60,6 +60,8 @@ namespace LoadCanInsertedFamily
                             break;
                         }
                     }
+                    commandData.Application.Idling -= hookedIdleUpdate;
+                    hookedIdleUpdate = idleUpdate;
                     if (!isWinFormDemoExists)
                     {
                         Assembly a = Assembly.GetExecutingAssembly();
@@ -75,9 +77,9 @@ namespace LoadCanInsertedFamily
                         commandData.Application.Idling += idleUpdate;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message);
                 }
             }
             return Result.Succeeded;
@@ -123,9 +125,9 @@ namespace LoadCanInsertedFamily
                     string revitDirectory = System.IO.Path.GetDirectoryName(a.Location);
                     Process.Start(revitDirectory + @"\Browser\Information.exe");
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message);
                 }
             }
             return Result.Succeeded;

@@ -245,14 +245,16 @@ namespace LoadCanInsertedFamily
                 string strpath = System.IO.Path.GetDirectoryName(a.Location);
                 string strCmdPath = strpath + @"\Browser\WinFormDemo.exe";
                 Process p = Process.Start(strCmdPath);
+                args.Application.Idling -= idleUpdate;
                 if (p != null)
                 {
                     args.Application.Idling += idleUpdate;
                 }
 
             }
-            catch
+            catch (Exception e)
             {
+                System.Windows.Forms.MessageBox.Show(e.Message);
             }
         }
 
@@ -272,7 +274,7 @@ namespace LoadCanInsertedFamily
                 FileInfo[] fils = di.GetFiles();
                 foreach (FileInfo file in fils)
                 {
-                    if ((file.Name.Contains("系统墙族类型") == false) && (file.Name.Contains("_")))
+                    if ((file.Name.Contains("系统墙族类型") == false) && (file.Name.Contains("_")) && file.Name.EndsWith(".rvt"))
                     {
                         try
                         {
@@ -308,6 +310,7 @@ namespace LoadCanInsertedFamily
         {
         UIApplication uiApp = sender as UIApplication;
         UIDocument activeDoc = uiApp.ActiveUIDocument;
+        if (activeDoc == null) return;
         Document doc = activeDoc.Document;
         Document doc1 = null;
         Family fam2 = null;
@@ -340,6 +343,7 @@ namespace LoadCanInsertedFamily
                             FileInfo[] fils = di.GetFiles();
                             foreach (FileInfo file in fils)
                             {
+                                if (!file.Name.EndsWith(".rfa")) continue;
                                 String filename = file.Name.Replace(".rfa", "");
                                 FamilyName = filename;
                                 path = path + "\\" + filename + ".rfa";
@@ -367,7 +371,8 @@ namespace LoadCanInsertedFamily
                         }
                         catch
                         {
-
+                            trans.RollBack();
+                            throw;
                         }
 
                         trans.Commit();
@@ -382,7 +387,7 @@ namespace LoadCanInsertedFamily
                         FileInfo[] fils2 = di2.GetFiles();
                         foreach (FileInfo fi in fils2)
                         {
-                            if (fi.Name.Contains("rfa"))
+                            if (fi.Name.EndsWith(".rfa"))
                             {
                                 String filename = fi.Name.Replace(".rfa", "");
                                 String path3 = path + "\\" + filename + ".rfa";
@@ -446,7 +451,7 @@ namespace LoadCanInsertedFamily
                                     }
                                 }
 
-                                Transaction trans = new Transaction(doc);
+                                using Transaction trans = new Transaction(doc);
                                 trans.Start("copyFamily");
 
                                 IList<ElementId> ids = new List<ElementId>();
@@ -488,6 +493,7 @@ namespace LoadCanInsertedFamily
                             trans1.Start("copyFamily");
                             doc.SetDefaultElementTypeId(ElementTypeGroup.WallType, wtye1.Id);
                             trans1.Commit();
+                            m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr);
                             byte[] codeMsg = Encoding.ASCII.GetBytes("wa");
                             for (int i = 0; i < codeMsg.Length; i++)
@@ -511,6 +517,7 @@ namespace LoadCanInsertedFamily
             }
             catch
             {
+                ini.IniWriteValue("CONFIG", "CLOSE", "0");
                 try
                 {
                     doc1.Close();

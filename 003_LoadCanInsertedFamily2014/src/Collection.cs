@@ -1,8 +1,8 @@
 /*
  * Opens the Collection companion window, or restores it when a process of that name is already
  * running, and then hooks idleUpdate to the host's Idling event so the shared settings are read on
- * each idle tick. The launch and subscription steps sit inside a try that swallows every error,
- * and nothing happens at all unless the connection check succeeds. idleUpdate acts on CLOSE 1 by
+ * each idle tick. The launch and subscription steps sit inside a try that shows any error in a
+ * message box, and nothing happens at all unless the connection check succeeds. idleUpdate acts on CLOSE 1 by
  * placing a downloaded family, opening a matching project through LoadGroup, or copying a wall
  * type from a template, according to suffix. It acts on CLOSE 3 by unhooking itself, and it always
  * writes CLOSE back to 0 after acting.
@@ -65,10 +65,14 @@ namespace LoadCanInsertedFamily_2014
         /// the project.
         /// </summary>
         private IntPtr m_IntPtr;
+        /// <summary>
+        /// The Idling handler of the last run; the next run unhooks it, so that handlers don't pile up.
+        /// </summary>
+        private static EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> hookedIdleUpdate;
 
         /// <summary>
         /// Invoked on each run of the command; the result is Succeeded in every path, including a
-        /// failed connection check or a swallowed launch error.
+        /// failed connection check or a launch error.
         /// </summary>
         public Result Execute(
           ExternalCommandData commandData,
@@ -93,8 +97,7 @@ namespace LoadCanInsertedFamily_2014
                 bool b = false;
                 INIClass browser = new INIClass("config.ini", "Browser");
                 string id = browser.IniReadValue("CONFIG", "ID");
-                // Errors from launching or subscribing are swallowed, so a missing executable
-                // fails silently.
+                // Errors from launching or subscribing are shown, e.g. a missing executable.
                 try
                 {
 
@@ -120,6 +123,8 @@ namespace LoadCanInsertedFamily_2014
                             }
                         }
                     }
+                    commandData.Application.Idling -= hookedIdleUpdate;
+                    hookedIdleUpdate = idleUpdate;
                     if (!b)
                     {
                         // Derives the add-in folder as the directory of the assembly path.
@@ -144,9 +149,9 @@ namespace LoadCanInsertedFamily_2014
                         commandData.Application.Idling += new EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs>(idleUpdate);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    
+                    System.Windows.Forms.MessageBox.Show(ex.Message);
                 }
             }
             return Result.Succeeded;
@@ -154,8 +159,9 @@ namespace LoadCanInsertedFamily_2014
 
         /// <summary>
         /// Scans the download folder for a project file whose prefix before the first underscore
-        /// equals name, then lets the shell open that file. Files without an underscore and those
-        /// containing the wall-template name are ignored. Example: Gate_A.rvt becomes Gate_A, its
+        /// equals name, then lets the shell open that file. Files without an underscore, those
+        /// containing the wall-template name and those that are not project files (.rvt) are
+        /// ignored. Example: Gate_A.rvt becomes Gate_A, its
         /// prefix is Gate, and it is opened for name Gate. Per-file errors are skipped silently,
         /// and a folder error is reported in a message box.
         /// </summary>
@@ -170,7 +176,7 @@ namespace LoadCanInsertedFamily_2014
                 DirectoryInfo root = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
                 foreach (FileInfo f in root.GetFiles())
                 {
-                    if (f.Name.Contains("系统墙族类型") || !f.Name.Contains("_"))
+                    if (f.Name.Contains("系统墙族类型") || !f.Name.Contains("_") || !f.Name.EndsWith(".rvt"))
                     {
                         continue;
                     }
@@ -204,13 +210,13 @@ namespace LoadCanInsertedFamily_2014
 
         /// <summary>
         /// Called repeatedly while the host is idle; it does real work only when CLOSE reads 1 or
-        /// 3. The active document is dereferenced first, so an open project is required every time
-        /// it fires.
+        /// 3, and only while a project is open: until then a pending request waits.
         /// </summary>
         void idleUpdate(object sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
         {
             UIApplication uiapp = sender as UIApplication;
             UIDocument uidoc = uiapp.ActiveUIDocument;
+            if (uidoc == null) return;
             Document doc = uidoc.Document;
 
             Document familyDoc = null;
@@ -254,11 +260,11 @@ namespace LoadCanInsertedFamily_2014
                         File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
 
                         DirectoryInfo root = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
-                        // Uses the first file with rfa anywhere in its name. Example: Column.rfa
-                        // yields the name Column and the path <folder>\Column.rfa.
+                        // Uses the first family file (.rfa). Example: Column.rfa yields the name
+                        // Column and the path <folder>\Column.rfa.
                         foreach (FileInfo f in root.GetFiles())
                         {
-                            if (f.Name.Contains("rfa"))
+                            if (f.Name.EndsWith(".rfa"))
                             {
                                 string path_familyName2 = f.Name.Replace(".rfa", "");
                                 c.FamilyName = path_familyName2;
@@ -271,7 +277,8 @@ namespace LoadCanInsertedFamily_2014
 
                         // When the family already exists in the project, LoadFamily gives no
                         // family back, so it is looked up among loaded families by exact name. If
-                        // none matches, First throws into the empty catch and symbol remains null.
+                        // none matches, First throws into the catch, which rolls the transaction
+                        // back and hands the error to the outer catch.
                         if (family == null)
                         {
                             FilteredElementCollector _familyFilter = new FilteredElementCollector(doc);
@@ -289,7 +296,8 @@ namespace LoadCanInsertedFamily_2014
                         }
                         catch
                         {
-
+                            _family_trans.RollBack();
+                            throw;
                         }
 
 
@@ -306,11 +314,11 @@ namespace LoadCanInsertedFamily_2014
 
                         File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor" ;
                         DirectoryInfo root1 = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
-                        // Removes every file with rfa in its name once placement ends, so a later
-                        // request cannot pick up an older download first.
+                        // Removes every family file (.rfa) once placement ends, so a later request
+                        // cannot pick up an older download first.
                         foreach (FileInfo f in root1.GetFiles())
                         {
-                            if (f.Name.Contains("rfa"))
+                            if (f.Name.EndsWith(".rfa"))
                             {
                                 string path_familyName2 = f.Name.Replace(".rfa", "");
                                 string deletePath = File_Local + "\\" + path_familyName2 + ".rfa";
@@ -379,8 +387,8 @@ namespace LoadCanInsertedFamily_2014
                                 ICollection<Element> _families = _familyFilter.OfClass(typeof(WallType)).ToElements();
 
                                 // When no wall type in the template is called Name, EWallType is
-                                // left null, reading its Id throws, and the catch below closes the
-                                // template.
+                                // left null, reading its Id throws, the transaction is disposed and
+                                // so rolled back, and the catch below closes the template.
                                 foreach (Element e1 in _families)
                                 {
                                     Element e2 = e1;
@@ -398,7 +406,7 @@ namespace LoadCanInsertedFamily_2014
 
                                 // The destination document needs its own transaction for
                                 // CopyElements; the null argument means no transform is applied.
-                                Transaction _tran = new Transaction(doc);
+                                using Transaction _tran = new Transaction(doc);
 
                                 _tran.Start("copyFamily");
 
@@ -450,12 +458,13 @@ namespace LoadCanInsertedFamily_2014
                         }
                         #endregion
                         // An empty transaction is started and committed, then w and a are sent to
-                        // m_IntPtr as two WM_CHAR messages.
+                        // the host's main window as two WM_CHAR messages.
                         if (EWallType3 != null)
                         {
                             Transaction _tran = new Transaction(doc);
                             _tran.Start("copyFamily");
                             _tran.Commit();
+                            m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr);
                             byte[] buffer = Encoding.ASCII.GetBytes("wa"); //小写keycode
                             for (int i = 0; i < buffer.Length; i++)

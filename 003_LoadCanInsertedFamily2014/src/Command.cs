@@ -66,6 +66,10 @@ namespace LoadCanInsertedFamily_2014
         /// characters to.
         /// </summary>
         private IntPtr m_IntPtr;
+        /// <summary>
+        /// The Idling handler of the last run; the next run unhooks it, so that handlers don't pile up.
+        /// </summary>
+        private static EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> hookedIdleUpdate;
 
         /// <summary>
         /// Runs each time the command is invoked and always returns Succeeded, even when the
@@ -126,6 +130,8 @@ namespace LoadCanInsertedFamily_2014
                         break;
                     }
                 }
+                commandData.Application.Idling -= hookedIdleUpdate;
+                hookedIdleUpdate = idleUpdate;
                 if (!b)
                 {
                     // No companion is running, so it is started from the Browser folder beside
@@ -160,7 +166,8 @@ namespace LoadCanInsertedFamily_2014
         /// <summary>
         /// Finds the first downloaded project file whose name before the first underscore equals
         /// name, and hands its path to the shell, which opens it with its associated program. Files
-        /// containing the wall-template name and names without an underscore are skipped. Example:
+        /// containing the wall-template name, names without an underscore and files that are not
+        /// project files (.rvt) are skipped. Example:
         /// Hall_02.rvt becomes Hall_02, splits to Hall, and is opened when name is Hall. An error
         /// on one file is ignored and the loop moves on; an error reading the folder is shown in a
         /// message box.
@@ -176,7 +183,7 @@ namespace LoadCanInsertedFamily_2014
                 DirectoryInfo root = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
                 foreach (FileInfo f in root.GetFiles())
                 {
-                    if (f.Name.Contains("系统墙族类型") || !f.Name.Contains("_"))
+                    if (f.Name.Contains("系统墙族类型") || !f.Name.Contains("_") || !f.Name.EndsWith(".rvt"))
                     {
                         continue;
                     }
@@ -206,14 +213,14 @@ namespace LoadCanInsertedFamily_2014
         }
 
         /// <summary>
-        /// Runs on every idle tick while subscribed and acts only when CLOSE is 1 or 3. Because it
-        /// reads the active document before anything else, a project must be open whenever it
-        /// fires.
+        /// Runs on every idle tick while subscribed and acts only when CLOSE is 1 or 3. While no
+        /// project is open it does nothing, and a pending request waits until one is.
         /// </summary>
         void idleUpdate(object sender, Autodesk.Revit.UI.Events.IdlingEventArgs e)
         {
             UIApplication uiapp = sender as UIApplication;
             UIDocument uidoc = uiapp.ActiveUIDocument;
+            if (uidoc == null) return;
             Document doc = uidoc.Document;
 
             Document familyDoc = null;
@@ -257,11 +264,11 @@ namespace LoadCanInsertedFamily_2014
                         File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
 
                         DirectoryInfo root = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
-                        // Takes the first file whose name contains rfa anywhere. Example: Door.rfa
-                        // gives family name Door and the path <folder>\Door.rfa.
+                        // Takes the first family file (.rfa). Example: Door.rfa gives family name
+                        // Door and the path <folder>\Door.rfa.
                         foreach (FileInfo f in root.GetFiles())
                         {
-                            if (f.Name.Contains("rfa"))
+                            if (f.Name.EndsWith(".rfa"))
                             {
                                 string path_familyName2 = f.Name.Replace(".rfa", "");
                                 c.FamilyName = path_familyName2;
@@ -274,8 +281,8 @@ namespace LoadCanInsertedFamily_2014
 
                         // LoadFamily yields no family when one of that name is already in the
                         // project, so the existing one is looked up by exact name. First throws
-                        // when nothing matches; the empty catch absorbs that and leaves symbol
-                        // null.
+                        // when nothing matches; the catch then rolls the transaction back and
+                        // hands the error to the outer catch.
                         if (family == null)
                         {
                             FilteredElementCollector _familyFilter = new FilteredElementCollector(doc);
@@ -293,7 +300,8 @@ namespace LoadCanInsertedFamily_2014
                         }
                         catch
                         {
-
+                            _family_trans.RollBack();
+                            throw;
                         }
 
 
@@ -309,11 +317,11 @@ namespace LoadCanInsertedFamily_2014
 
                         File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor" ;
                         DirectoryInfo root1 = new DirectoryInfo(File_Local + System.IO.Path.DirectorySeparatorChar);
-                        // After placement, every file whose name contains rfa is deleted, so the
-                        // next request's first-match search sees only the new download.
+                        // After placement, every family file (.rfa) is deleted, so the next
+                        // request's first-match search sees only the new download.
                         foreach (FileInfo f in root1.GetFiles())
                         {
-                            if (f.Name.Contains("rfa"))
+                            if (f.Name.EndsWith(".rfa"))
                             {
                                 string path_familyName2 = f.Name.Replace(".rfa", "");
                                 string deletePath = File_Local + "\\" + path_familyName2 + ".rfa";
@@ -383,8 +391,8 @@ namespace LoadCanInsertedFamily_2014
                                 ICollection<Element> _families = _familyFilter.OfClass(typeof(WallType)).ToElements();
 
                                 // If the template has no type named Name, EWallType stays null and
-                                // reading its Id throws, which sends control to the catch that
-                                // closes the template.
+                                // reading its Id throws: the transaction is disposed, which rolls it
+                                // back, and control goes to the catch that closes the template.
                                 foreach (Element e1 in _families)
                                 {
                                     Element e2 = e1;
@@ -402,7 +410,7 @@ namespace LoadCanInsertedFamily_2014
 
                                 // CopyElements writes into doc, so it runs inside a transaction on
                                 // that document; passing null applies no transform.
-                                Transaction _tran = new Transaction(doc);
+                                using Transaction _tran = new Transaction(doc);
 
                                 _tran.Start("copyFamily");
 
@@ -454,12 +462,14 @@ namespace LoadCanInsertedFamily_2014
                         }
                         #endregion
                         // Starts and commits a transaction with no changes, then sends the
-                        // characters w and a one at a time to m_IntPtr as WM_CHAR messages.
+                        // characters w and a one at a time to the host's main window as WM_CHAR
+                        // messages.
                         if (EWallType3 != null)
                         {
                             Transaction _tran = new Transaction(doc);
                             _tran.Start("copyFamily");
                             _tran.Commit();
+                            m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr);
                             byte[] buffer = Encoding.ASCII.GetBytes("wa"); //小写keycode
                             for (int i = 0; i < buffer.Length; i++)

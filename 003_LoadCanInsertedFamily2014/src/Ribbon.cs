@@ -261,14 +261,16 @@ namespace LoadCanInsertedFamily_2014
                 string strFolderPath = System.IO.Path.GetDirectoryName(thisAssemblyPath.Location);
                 string filepath = strFolderPath + "\\Browser\\WinFormDemo.exe";
                 Process p = Process.Start(filepath);
+                args.Application.Idling -= idleUpdate;
                 if (p != null)
                 {
                     args.Application.Idling += idleUpdate;
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
 
         }
@@ -294,7 +296,7 @@ namespace LoadCanInsertedFamily_2014
                 foreach (FileInfo file in foldNames)
                 {
                     //找到特定的样板文件
-                    if (!file.Name.Contains("系统墙族类型") && file.Name.Contains("_"))
+                    if (!file.Name.Contains("系统墙族类型") && file.Name.Contains("_") && file.Name.EndsWith(".rvt"))
                     {
                         try
                         {
@@ -331,6 +333,7 @@ namespace LoadCanInsertedFamily_2014
         {
             UIApplication uiapp = sender as UIApplication;
             UIDocument uidoc = uiapp.ActiveUIDocument;
+            if (uidoc == null) return;
             Document doc = uidoc.Document;
             Autodesk.Revit.DB.Family family = null;
             Autodesk.Revit.DB.FamilySymbol symbol = null;
@@ -368,7 +371,7 @@ namespace LoadCanInsertedFamily_2014
                             FileInfo[] foldNames = fnameProj.GetFiles();
                             foreach (FileInfo file in foldNames)
                             {
-                                if (file.Name.Contains("rfa"))
+                                if (file.Name.EndsWith(".rfa"))
                                 {
                                     string m_filename = file.Name.Replace(".rfa", "");
                                     FamilyName = m_filename;
@@ -395,6 +398,8 @@ namespace LoadCanInsertedFamily_2014
                         }
                         catch
                         {
+                            create2010.RollBack();
+                            throw;
                         }
                         create2010.Commit();
                         //开启布置族的功能
@@ -405,7 +410,7 @@ namespace LoadCanInsertedFamily_2014
                         FileInfo[] foldNames2 = fnameProj2.GetFiles();
                         foreach (FileInfo file in foldNames2)
                         {
-                            if (file.Name.Contains("rfa"))
+                            if (file.Name.EndsWith(".rfa"))
                             {
                                 string m_filename = file.Name.Replace(".rfa", "");
                                 string FamilyFilePath = filepath + "\\" + m_filename + ".rfa";
@@ -481,7 +486,7 @@ namespace LoadCanInsertedFamily_2014
                                     }
                                 }
 
-                                Transaction create6 = new Transaction(doc);
+                                using Transaction create6 = new Transaction(doc);
                                 create6.Start("copyFamily");
                                 List<ElementId> elementIds6 = new List<ElementId>();
                                 elementIds6.Add(systemtype.Id);
@@ -525,6 +530,7 @@ namespace LoadCanInsertedFamily_2014
                             Transaction create7 = new Transaction(doc);
                             create7.Start("copyFamily");
                             create7.Commit();
+                            m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr);
                             #region 按键动作信息
                             byte[] ch = System.Text.Encoding.ASCII.GetBytes("wa");   //键盘操作信息 area为墙

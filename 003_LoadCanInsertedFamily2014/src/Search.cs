@@ -25,6 +25,8 @@ namespace LoadCanInsertedFamily_2014
         private const int WM_CHAR = 0x0102;
 
         private IntPtr m_IntPtr;
+        // The Idling handler of the last run, unhooked by the next run so that handlers don't pile up.
+        private static EventHandler<IdlingEventArgs> hookedIdleUpdate;
 
         [DllImport("user32.dll", EntryPoint = "GetWindowText")]
         public static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
@@ -73,15 +75,17 @@ namespace LoadCanInsertedFamily_2014
                     string addinFolder = System.IO.Path.GetDirectoryName(a.Location);
                     string open = addinFolder + @"\Browser\WinFormDemo.exe";
                     Process Process2 = Process.Start(open);
+                    commandData.Application.Idling -= hookedIdleUpdate;
+                    hookedIdleUpdate = idleUpdate;
                     if (Process2 != null)
                     {
                         commandData.Application.Idling += idleUpdate;
                     }
                     
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    System.Windows.Forms.MessageBox.Show(ex.Message);
                 }
 
             }
@@ -101,39 +105,49 @@ namespace LoadCanInsertedFamily_2014
             Document gDoc = null;
             Transaction transaction = new Transaction(doc, "加载");
             transaction.Start();
-            path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
-            DirectoryInfo DF = new DirectoryInfo(path + @"\");
-            FileInfo[] Files = DF.GetFiles();
-            foreach (FileInfo fi in Files)
+            try
             {
-                if (!fi.Name.Contains("系统墙族类型"))
+                path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
+                DirectoryInfo DF = new DirectoryInfo(path + @"\");
+                FileInfo[] Files = DF.GetFiles();
+                foreach (FileInfo fi in Files)
                 {
-                    string s = fi.Name.Replace(".rvt", "");
-                    GroupName = s;
-                    path = path + @"\" + s + ".rvt";
-                    gDoc = doc.Application.OpenDocumentFile(path);
-                    FilteredElementCollector collector = new FilteredElementCollector(gDoc);
-                    ICollection<Element> els = collector.OfClass(typeof(Group)).ToElements();
-                    foreach (Element e in els)
+                    if (!fi.Name.Contains("系统墙族类型"))
                     {
-                        Group group = e as Group;
-                        if (group.Name == name)
+                        string s = fi.Name.Replace(".rvt", "");
+                        GroupName = s;
+                        path = path + @"\" + s + ".rvt";
+                        gDoc = doc.Application.OpenDocumentFile(path);
+                        FilteredElementCollector collector = new FilteredElementCollector(gDoc);
+                        ICollection<Element> els = collector.OfClass(typeof(Group)).ToElements();
+                        foreach (Element e in els)
                         {
-                            finalGroup = group;
-                            break;
+                            Group group = e as Group;
+                            if (group.Name == name)
+                            {
+                                finalGroup = group;
+                                break;
+                            }
                         }
+
+                        IList<ElementId> copiedElements = new List<ElementId>();
+                        copiedElements.Add(finalGroup.Id);
+                        ElementTransformUtils.CopyElements(gDoc, copiedElements, doc, null, new CopyPasteOptions());
+                        gDoc.Close();
+                        break;
                     }
 
-                    IList<ElementId> copiedElements = new List<ElementId>();
-                    copiedElements.Add(finalGroup.Id);
-                    ElementTransformUtils.CopyElements(gDoc, copiedElements, doc, null, new CopyPasteOptions());
-                    gDoc.Close();
-                    break;
                 }
 
+                transaction.Commit();
             }
-
-            transaction.Commit();
+            catch
+            {
+                transaction.RollBack();
+                try { gDoc.Close(); }
+                catch { }
+                throw;
+            }
 
 
         }
@@ -142,6 +156,7 @@ namespace LoadCanInsertedFamily_2014
         {
             UIApplication uiapp = sender as UIApplication;
             UIDocument uiDoc = uiapp.ActiveUIDocument;
+            if (uiDoc == null) return;
             Document doc = uiDoc.Document;
             Document gDoc = null;
             Family finalF = null;
@@ -183,7 +198,7 @@ namespace LoadCanInsertedFamily_2014
                             {
                                 FileInfo fiInfo = fi;
 
-                                if (fiInfo.Name.Contains("rfa"))
+                                if (fiInfo.Name.EndsWith(".rfa"))
                                 {
                                     String ss = fiInfo.Name.Replace(".rfa", "");
                                     name1 = ss;
@@ -213,7 +228,8 @@ namespace LoadCanInsertedFamily_2014
                         }
                         catch
                         {
-
+                            transaction1.RollBack();
+                            throw;
                         }
                         transaction1.Commit();
 
@@ -233,7 +249,7 @@ namespace LoadCanInsertedFamily_2014
                         {
                             FileInfo fiInfo = fi1;
 
-                            if (fiInfo.Name.Contains("rfa"))
+                            if (fiInfo.Name.EndsWith(".rfa"))
                             {
                                 String ss = fiInfo.Name.Replace(".rfa", "");
                                 string filePath = path + @"\" + ss + ".rfa";
@@ -314,7 +330,7 @@ namespace LoadCanInsertedFamily_2014
 
                                 }
 
-                                Transaction ts = new Transaction(doc);
+                                using Transaction ts = new Transaction(doc);
                                 ts.Start("copyFamily");
                                 IList<ElementId> copiedElements = new List<ElementId>();
                                 copiedElements.Add(F1.Id);
@@ -359,6 +375,7 @@ namespace LoadCanInsertedFamily_2014
                             tss.Commit();
 
 
+                            m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr); //把窗口调到最前端
                             byte[] buffer = Encoding.ASCII.GetBytes("wa");
                             for (int i = 0; i < buffer.Length; i++)
@@ -386,9 +403,12 @@ namespace LoadCanInsertedFamily_2014
 
                     if (!fiInfo.Name.Contains("系统墙族类型"))
                     {
-
-                        string filePath = path + @"\" + fiInfo.Name;
-                        File.Delete(filePath);
+                        try
+                        {
+                            string filePath = path + @"\" + fiInfo.Name;
+                            File.Delete(filePath);
+                        }
+                        catch { }
                     }
 
                 }

@@ -228,13 +228,15 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Transaction
+    public class Transaction : IDisposable
     {
         public Transaction(Document document) { }
         public Transaction(Document document, string name) { }
         public void Start() { }
         public void Start(string name) { }
         public void Commit() { }
+        public void RollBack() { }
+        public void Dispose() { }
     }
 
     public class FilteredElementCollector
