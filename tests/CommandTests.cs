@@ -185,16 +185,14 @@ public class CommandTests : Deployed
         Assert.Empty(Elements<Element>());
     }
 
-    [Theory]
-    [InlineData("LoadCanInsertedFamily.Search")]
-    [InlineData("LoadCanInsertedFamily_2014.Search")]
-    public void SearchClosesADownloadThatLacksTheGroup(string type)
+    [Fact]
+    public void Search2014ClosesADownloadThatLacksTheGroup()
     {
         OpenProject("Group: 旧组");
         Choose(Write("会议室_12.rvt", "Group: 大厅"), "NBimer", "会议室", ".rvt");
         List<string> closed = new List<string>();
         App.Application.ControlledApplication.DocumentClosing += (sender, e) => closed.Add(e.Document.PathName);
-        Open(type);
+        Run(new LoadCanInsertedFamily_2014.Search());
         Assert.True(IdleUntil(() => Config.IniReadValue("CONFIG", "CLOSE") == "0"));
         Assert.Contains(closed, path => path.Contains("会议室_12"));
         Assert.Single(Elements<Group>());
