@@ -106,12 +106,12 @@ public class CommandTests : Deployed
         CopiesTheGroupOnceTheWindowCloses(new LoadCanInsertedFamily_2014.Search(), "2");
     }
 
-    private void StartsANewWindowAndPlacesItsDownload(Type ribbonType, string folder)
+    private void StartsANewWindowAndPlacesItsDownload(string ribbon, string folder)
     {
         Choose(null, null, null, null, 30);
         var old = Start("WinFormDemo");
         DownloadFamily(folder);
-        Open(ribbonType.FullName);
+        Open(ribbon);
 
         Assert.True(old.WaitForExit(5000));
         Assert.Equal("门", Config.IniReadValue("CONFIG", "keyword"));
@@ -122,19 +122,19 @@ public class CommandTests : Deployed
     [Fact]
     public void SearchBoxStartsANewWindowAndPlacesItsDownload()
     {
-        StartsANewWindowAndPlacesItsDownload(typeof(LoadCanInsertedFamily.Search).Assembly.GetType("LoadCanInsertedFamily.Ribbon"), "NBimer");
+        StartsANewWindowAndPlacesItsDownload("LoadCanInsertedFamily.Ribbon", "NBimer");
     }
 
     [Fact]
     public void SearchBox2014StartsANewWindowAndPlacesItsDownload()
     {
-        StartsANewWindowAndPlacesItsDownload(typeof(LoadCanInsertedFamily_2014.Search).Assembly.GetType("LoadCanInsertedFamily_2014.Ribbon"), "ElbeTor");
+        StartsANewWindowAndPlacesItsDownload("LoadCanInsertedFamily_2014.Ribbon", "ElbeTor");
     }
 
     /// <summary>Runs the command, or presses Enter with 门 in the search box of the ribbon, of that class.</summary>
     private void Open(string type)
     {
-        object opened = Activator.CreateInstance((typeof(LoadCanInsertedFamily.Search).Assembly.GetType(type) ?? typeof(LoadCanInsertedFamily_2014.Search).Assembly.GetType(type)), true);
+        object opened = Activator.CreateInstance(typeof(LoadCanInsertedFamily.Search).Assembly.GetType(type) ?? typeof(LoadCanInsertedFamily_2014.Search).Assembly.GetType(type), true);
         if (opened is IExternalCommand command)
         {
             Run(command);
