@@ -2,9 +2,9 @@
  * Opens the Collection companion window, or restores it when a process of that name is already
  * running, and then hooks idleUpdate to the host's Idling event so the shared settings are read on
  * each idle tick. The launch and subscription steps sit inside a try that shows any error in a
- * message box, and nothing happens at all unless the connection check succeeds. idleUpdate acts on CLOSE 1 by
- * placing a downloaded family, opening a matching project through LoadGroup, or copying a wall
- * type from a template, according to suffix. It acts on CLOSE 3 by unhooking itself, and it always
+ * message box, and nothing happens at all unless the connection check succeeds. idleUpdate acts
+ * on CLOSE 1 by placing a downloaded family, opening a matching project through LoadGroup, or
+ * copying a wall type from a template, according to suffix. It acts on CLOSE 3 by unhooking itself, and it always
  * writes CLOSE back to 0 after acting.
  */
 #region Namespaces
