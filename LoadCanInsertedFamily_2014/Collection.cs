@@ -94,7 +94,7 @@ namespace LoadCanInsertedFamily_2014
                     System.IO.Directory.CreateDirectory(File_Local);
                 }
 
-                bool b = false;
+                bool isCollectionExists = false;
                 INIClass browser = new INIClass("config.ini", "Browser");
                 string id = browser.IniReadValue("CONFIG", "ID");
                 // Errors from launching or subscribing are shown, e.g. a missing executable.
@@ -104,7 +104,7 @@ namespace LoadCanInsertedFamily_2014
                     // Writes 2 under key F; the Command class writes 1 to the same key.
                     browser.IniWriteValue("CONFIG", "F", "2");
                     // Every process named Collection is restored and brought to the front, because
-                    // this loop has no break; b records that at least one was found.
+                    // this loop has no break; isCollectionExists records that at least one was found.
                     Process[] myProcesses = Process.GetProcesses();
                     for (int i = 0; i < myProcesses.Length; i++)
                     {
@@ -113,7 +113,7 @@ namespace LoadCanInsertedFamily_2014
                         {
                             if (myProcesses[i].ProcessName == "Collection")
                             {
-                                b = true;
+                                isCollectionExists = true;
                                 ShowWindow(myProcesses[i].MainWindowHandle, 1);
                                 SetForegroundWindow(myProcesses[i].MainWindowHandle);
                             }
@@ -125,7 +125,7 @@ namespace LoadCanInsertedFamily_2014
                     }
                     commandData.Application.Idling -= hookedIdleUpdate;
                     hookedIdleUpdate = idleUpdate;
-                    if (!b)
+                    if (!isCollectionExists)
                     {
                         // Derives the add-in folder as the directory of the assembly path.
                         // Example: D:\Tools\Lib.dll gives D:\Tools, so the target is
@@ -169,7 +169,6 @@ namespace LoadCanInsertedFamily_2014
         {
             string File_Local = null;
             string familyName = null;
-            Transaction _family_trans = new Transaction(doc, "加载");
             try
             {
                 File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
@@ -223,7 +222,7 @@ namespace LoadCanInsertedFamily_2014
             Family family = null;
             FamilySymbol symbol = null;
             string File_Local = null;
-            bool isOpenFile1 = false;
+            bool openWeb = false;
 
             // Carries the downloaded family name into the predicate used for the fallback lookup.
             FamilyNameClass c = new FamilyNameClass();
@@ -231,8 +230,8 @@ namespace LoadCanInsertedFamily_2014
 
             INIClass browser = new INIClass("config.ini", "Browser");
             string CLOSE = browser.IniReadValue("CONFIG", "CLOSE");
-            string DYJJName = browser.IniReadValue("CONFIG", "Name");
-            string DYJJ_SUFFIX = browser.IniReadValue("CONFIG", "suffix");
+            string name = browser.IniReadValue("CONFIG", "Name");
+            string suffix = browser.IniReadValue("CONFIG", "suffix");
             
             foreach (Process processName in System.Diagnostics.Process.GetProcesses())
             {
@@ -247,9 +246,9 @@ namespace LoadCanInsertedFamily_2014
                 // A pending request is signalled by CLOSE 1. A suffix of exactly rfa selects
                 // family placement, exactly .rvt selects opening a project, and any other value
                 // selects copying the wall type named by Name.
-                if (CLOSE == "1" && !isOpenFile1)
+                if (CLOSE == "1" && !openWeb)
                 {
-                    if (DYJJ_SUFFIX == "rfa")
+                    if (suffix == "rfa")
                     {
                         // Loading a family modifies the project, which requires an active
                         // transaction.
@@ -326,10 +325,10 @@ namespace LoadCanInsertedFamily_2014
                             }
                         }
                     }
-                    else if (DYJJ_SUFFIX == ".rvt")
+                    else if (suffix == ".rvt")
                     {
                         // Name is matched against each file's prefix before the first underscore.
-                        LoadGroup(uiapp, doc, DYJJName);
+                        LoadGroup(uiapp, doc, name);
                     }
                     else
                     {
@@ -342,8 +341,8 @@ namespace LoadCanInsertedFamily_2014
                         // familyPath is tried first.
                         string path = ApplicationRootPath + @"\Browser\rvt\系统墙族类型.rvt";
                         string familyPath = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor" + "\\" + "系统墙族类型.rvt";
-                        WallType EWallType = null;
-                        WallType EWallType3 = null;
+                        WallType templateWallType = null;
+                        WallType projectWallType = null;
 
                         #region[家族]
                         // If the project already holds a wall type called Name, the copy step is
@@ -352,18 +351,13 @@ namespace LoadCanInsertedFamily_2014
                         ICollection<Element> _families2 = _familyFilter2.OfClass(typeof(WallType)).ToElements();
 
                         bool isContainName = false;
-                        foreach (Element e1 in _families2)
+                        foreach (Element element in _families2)
                         {
-                            Element e2 = e1;
-                            WallType e3 = e2 as WallType;
-                            if (e3.Name == DYJJName)
+                            WallType wallType = element as WallType;
+                            if (wallType.Name == name)
                             {
                                 isContainName = true;
                                 break;
-                            }
-                            else
-                            {
-
                             }
                         }
                         #endregion
@@ -386,21 +380,16 @@ namespace LoadCanInsertedFamily_2014
                                 FilteredElementCollector _familyFilter = new FilteredElementCollector(familyDoc);
                                 ICollection<Element> _families = _familyFilter.OfClass(typeof(WallType)).ToElements();
 
-                                // When no wall type in the template is called Name, EWallType is
+                                // When no wall type in the template is called Name, templateWallType is
                                 // left null, reading its Id throws, the transaction is disposed and
                                 // so rolled back, and the catch below closes the template.
-                                foreach (Element e1 in _families)
+                                foreach (Element element in _families)
                                 {
-                                    Element e2 = e1;
-                                    WallType e3 = e2 as WallType;
-                                    if (e3.Name == DYJJName)
+                                    WallType wallType = element as WallType;
+                                    if (wallType.Name == name)
                                     {
-                                        EWallType = e3;
+                                        templateWallType = wallType;
                                         break;
-                                    }
-                                    else
-                                    {
-
                                     }
                                 }
 
@@ -411,7 +400,7 @@ namespace LoadCanInsertedFamily_2014
                                 _tran.Start("copyFamily");
 
                                 IList<ElementId> _wallIds = new List<ElementId>();
-                                _wallIds.Add(EWallType.Id);
+                                _wallIds.Add(templateWallType.Id);
 
                                 CopyPasteOptions _options = new CopyPasteOptions();
 
@@ -442,24 +431,19 @@ namespace LoadCanInsertedFamily_2014
                         FilteredElementCollector _familyFilter3 = new FilteredElementCollector(doc);
                         ICollection<Element> _families3 = _familyFilter3.OfClass(typeof(WallType)).ToElements();
 
-                        foreach (Element e1 in _families3)
+                        foreach (Element element in _families3)
                         {
-                            Element e2 = e1;
-                            WallType e3 = e2 as WallType;
-                            if (e3.Name == DYJJName)
+                            WallType wallType = element as WallType;
+                            if (wallType.Name == name)
                             {
-                                EWallType3 = e3;
+                                projectWallType = wallType;
                                 break;
-                            }
-                            else
-                            {
-
                             }
                         }
                         #endregion
                         // An empty transaction is started and committed, then w and a are sent to
                         // the host's main window as two WM_CHAR messages.
-                        if (EWallType3 != null)
+                        if (projectWallType != null)
                         {
                             Transaction _tran = new Transaction(doc);
                             _tran.Start("copyFamily");

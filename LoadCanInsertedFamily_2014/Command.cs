@@ -104,14 +104,14 @@ namespace LoadCanInsertedFamily_2014
                     System.Windows.Forms.MessageBox.Show("未找到所需配置文件");
                 }
 
-                bool b = false;
+                bool isWinFormDemoExists = false;
                 INIClass browser = new INIClass("config.ini", "Browser");
                 string id = browser.IniReadValue("CONFIG", "ID");
                 // Records 1 under key F before the window is shown or started; the Collection
                 // command writes 2 to the same key.
                 browser.IniWriteValue("CONFIG", "F", "1");
                 // The first process named WinFormDemo is restored, brought to the front and
-                // flagged in b, and the loop stops at that match.
+                // flagged in isWinFormDemoExists, and the loop stops at that match.
                 Process[] myProcesses = Process.GetProcesses();
                 for (int i = 0; i < myProcesses.Length; i++)
                 {
@@ -119,7 +119,7 @@ namespace LoadCanInsertedFamily_2014
                     {
                         if (myProcesses[i].ProcessName == "WinFormDemo")
                         {
-                            b = true;
+                            isWinFormDemoExists = true;
                             ShowWindow(myProcesses[i].MainWindowHandle, 1);
                             SetForegroundWindow(myProcesses[i].MainWindowHandle);
                         }
@@ -132,7 +132,7 @@ namespace LoadCanInsertedFamily_2014
                 }
                 commandData.Application.Idling -= hookedIdleUpdate;
                 hookedIdleUpdate = idleUpdate;
-                if (!b)
+                if (!isWinFormDemoExists)
                 {
                     // No companion is running, so it is started from the Browser folder beside
                     // this assembly. Example: an assembly at C:\Addins\Load.dll gives root
@@ -176,7 +176,6 @@ namespace LoadCanInsertedFamily_2014
         {
             string File_Local = null;
             string familyName = null;
-            Transaction _family_trans = new Transaction(doc, "加载");
             try
             {
                 File_Local = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor";
@@ -227,7 +226,7 @@ namespace LoadCanInsertedFamily_2014
             Family family = null;
             FamilySymbol symbol = null;
             string File_Local = null;
-            bool isOpenFile1 = false;
+            bool openWeb = false;
 
             // Holds the downloaded family's name for the Where predicate used when LoadFamily
             // yields no family.
@@ -236,8 +235,8 @@ namespace LoadCanInsertedFamily_2014
 
             INIClass browser = new INIClass("config.ini", "Browser");
             string CLOSE = browser.IniReadValue("CONFIG", "CLOSE");
-            string DYJJName = browser.IniReadValue("CONFIG", "Name");
-            string DYJJ_SUFFIX = browser.IniReadValue("CONFIG", "suffix");
+            string name = browser.IniReadValue("CONFIG", "Name");
+            string suffix = browser.IniReadValue("CONFIG", "suffix");
             
             foreach (Process processName in System.Diagnostics.Process.GetProcesses())
             {
@@ -252,9 +251,9 @@ namespace LoadCanInsertedFamily_2014
                 // CLOSE 1 means a request is pending. The branch is picked by suffix: exactly rfa
                 // loads a family, exactly .rvt opens a project, and any other value copies the
                 // wall type named by Name.
-                if (CLOSE == "1" && !isOpenFile1)
+                if (CLOSE == "1" && !openWeb)
                 {
-                    if (DYJJ_SUFFIX == "rfa")
+                    if (suffix == "rfa")
                     {
                         // LoadFamily changes the model, so it must run inside an open transaction.
                         Transaction _family_trans = new Transaction(doc, "加载");
@@ -329,11 +328,11 @@ namespace LoadCanInsertedFamily_2014
                             }
                         }
                     }
-                    else if (DYJJ_SUFFIX == ".rvt")
+                    else if (suffix == ".rvt")
                     {
                         // Name is compared with the part of each file name before the first
                         // underscore.
-                        LoadGroup(uiapp, doc, DYJJName);
+                        LoadGroup(uiapp, doc, name);
                     }
                     else
                     {
@@ -346,8 +345,8 @@ namespace LoadCanInsertedFamily_2014
                         // folder has no copy of its own.
                         string path = ApplicationRootPath + @"\Browser\rvt\系统墙族类型.rvt";
                         string familyPath = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\" + "ElbeTor" + "\\" + "系统墙族类型.rvt";
-                        WallType EWallType = null;
-                        WallType EWallType3 = null;
+                        WallType templateWallType = null;
+                        WallType projectWallType = null;
 
                         #region[家族]
                         // Checks whether the project already has a wall type named Name; if it
@@ -356,18 +355,13 @@ namespace LoadCanInsertedFamily_2014
                         ICollection<Element> _families2 = _familyFilter2.OfClass(typeof(WallType)).ToElements();
 
                         bool isContainName = false;
-                        foreach (Element e1 in _families2)
+                        foreach (Element element in _families2)
                         {
-                            Element e2 = e1;
-                            WallType e3 = e2 as WallType;
-                            if (e3.Name == DYJJName)
+                            WallType wallType = element as WallType;
+                            if (wallType.Name == name)
                             {
                                 isContainName = true;
                                 break;
-                            }
-                            else
-                            {
-
                             }
                         }
                         #endregion
@@ -390,21 +384,16 @@ namespace LoadCanInsertedFamily_2014
                                 FilteredElementCollector _familyFilter = new FilteredElementCollector(familyDoc);
                                 ICollection<Element> _families = _familyFilter.OfClass(typeof(WallType)).ToElements();
 
-                                // If the template has no type named Name, EWallType stays null and
+                                // If the template has no type named Name, templateWallType stays null and
                                 // reading its Id throws: the transaction is disposed, which rolls it
                                 // back, and control goes to the catch that closes the template.
-                                foreach (Element e1 in _families)
+                                foreach (Element element in _families)
                                 {
-                                    Element e2 = e1;
-                                    WallType e3 = e2 as WallType;
-                                    if (e3.Name == DYJJName)
+                                    WallType wallType = element as WallType;
+                                    if (wallType.Name == name)
                                     {
-                                        EWallType = e3;
+                                        templateWallType = wallType;
                                         break;
-                                    }
-                                    else
-                                    {
-
                                     }
                                 }
 
@@ -415,7 +404,7 @@ namespace LoadCanInsertedFamily_2014
                                 _tran.Start("copyFamily");
 
                                 IList<ElementId> _wallIds = new List<ElementId>();
-                                _wallIds.Add(EWallType.Id);
+                                _wallIds.Add(templateWallType.Id);
 
                                 CopyPasteOptions _options = new CopyPasteOptions();
 
@@ -446,25 +435,20 @@ namespace LoadCanInsertedFamily_2014
                         FilteredElementCollector _familyFilter3 = new FilteredElementCollector(doc);
                         ICollection<Element> _families3 = _familyFilter3.OfClass(typeof(WallType)).ToElements();
 
-                        foreach (Element e1 in _families3)
+                        foreach (Element element in _families3)
                         {
-                            Element e2 = e1;
-                            WallType e3 = e2 as WallType;
-                            if (e3.Name == DYJJName)
+                            WallType wallType = element as WallType;
+                            if (wallType.Name == name)
                             {
-                                EWallType3 = e3;
+                                projectWallType = wallType;
                                 break;
-                            }
-                            else
-                            {
-
                             }
                         }
                         #endregion
                         // Starts and commits a transaction with no changes, then sends the
                         // characters w and a one at a time to the host's main window as WM_CHAR
                         // messages.
-                        if (EWallType3 != null)
+                        if (projectWallType != null)
                         {
                             Transaction _tran = new Transaction(doc);
                             _tran.Start("copyFamily");
