@@ -86,12 +86,12 @@ namespace LoadCanInsertedFamily_2014
         private static string AddInPath = typeof(Ribbon).Assembly.Location;
 
         /******************************
-5.初始化插件
+初始化插件
 ******************************/
         public Result OnStartup(UIControlledApplication application)
         {
             //创建Ribbon面板
-            this.CreateRibbonPanel1(application);
+            this.CreateRibbonPanel(application);
 
 
             //给所有的文档注册关闭事件
@@ -134,9 +134,9 @@ namespace LoadCanInsertedFamily_2014
         }
         #endregion
 
-        #region CreateRibbonPanel1  主要的界面信息设定
+        #region CreateRibbonPanel  主要的界面信息设定
 
-        private void CreateRibbonPanel1(UIControlledApplication application)
+        private void CreateRibbonPanel(UIControlledApplication application)
         {
             //获得当前的文件路径， 及控制插件额加载
             Assembly thisAssemblyPath = Assembly.GetExecutingAssembly();
@@ -194,8 +194,8 @@ namespace LoadCanInsertedFamily_2014
             PushButtonData pushbutton3Data = new PushButtonData("推荐使用经厂商认证的真实产品族",
                 "推荐使用经厂商认证的真实产品族", AddInPath, "LoadCanInsertedFamily.Select");
             IList<RibbonItem> ri = panel2.AddStackedItems(tbData1, pushbutton3Data);
-            PushButton pBtAbout = ri[1] as PushButton;
-            pBtAbout.Enabled = false;
+            PushButton pBtSelect = ri[1] as PushButton;
+            pBtSelect.Enabled = false;
 
 
             Autodesk.Revit.UI.TextBox tb1 = ri[0] as Autodesk.Revit.UI.TextBox;
@@ -284,7 +284,6 @@ namespace LoadCanInsertedFamily_2014
         {
             string filepath = null;
             string filename = null;
-            Transaction ts = new Transaction(doc, "加载");
             try
             {
 
@@ -312,10 +311,6 @@ namespace LoadCanInsertedFamily_2014
                         }
                         catch
                         { }
-                    }
-                    else
-                    {
-                        continue;
                     }
                 }
             }
@@ -360,8 +355,8 @@ namespace LoadCanInsertedFamily_2014
                     if (suffix == "rfa")
                     {
 
-                        Transaction create2010 = new Transaction(doc, "加载");//凡是操作文档都需要添加“事务”
-                        create2010.Start();
+                        Transaction trans = new Transaction(doc, "加载");//凡是操作文档都需要添加“事务”
+                        trans.Start();
 
                         try
                         {
@@ -398,10 +393,10 @@ namespace LoadCanInsertedFamily_2014
                         }
                         catch
                         {
-                            create2010.RollBack();
+                            trans.RollBack();
                             throw;
                         }
-                        create2010.Commit();
+                        trans.Commit();
                         //开启布置族的功能
                         uidoc.PromptForFamilyInstancePlacement(symbol);
                         filepath = System.Environment.GetFolderPath(
@@ -426,17 +421,17 @@ namespace LoadCanInsertedFamily_2014
 
                     else
                     {
-                        Assembly m_assemblytest = Assembly.GetExecutingAssembly();
-                        string strFolderPathtest = System.IO.Path.GetDirectoryName(m_assemblytest.Location);
+                        Assembly assembly = Assembly.GetExecutingAssembly();
+                        string strFolderPath = System.IO.Path.GetDirectoryName(assembly.Location);
 
 
-                        string SystemFilePath = strFolderPathtest + "\\Browser\\rvt\\系统墙族类型.rvt";
+                        string SystemFilePath = strFolderPath + "\\Browser\\rvt\\系统墙族类型.rvt";
                         string NewSystemFilePath = System.Environment.GetFolderPath(
                                    System.Environment.SpecialFolder.ApplicationData) + "\\ElbeTor\\系统墙族类型.rvt";
 
 
                         Autodesk.Revit.DB.WallType systemtype = null;
-                        Autodesk.Revit.DB.WallType type4 = null;
+                        Autodesk.Revit.DB.WallType projectWallType = null;
                         //系统族先在当前项目中查找， 如果没有就打开本地或官方的rvt文件并复制过来
 
                         FilteredElementCollector collector = new FilteredElementCollector(doc);
@@ -444,8 +439,7 @@ namespace LoadCanInsertedFamily_2014
                         bool IsSystemFamily = false;
                         foreach (Element li in Families)
                         {
-                            Autodesk.Revit.DB.Element p = li as Element;
-                            Autodesk.Revit.DB.WallType wall = p as Autodesk.Revit.DB.WallType;
+                            Autodesk.Revit.DB.WallType wall = li as Autodesk.Revit.DB.WallType;
                             if (wall.Name == strFamilyName)
                             {
                                 IsSystemFamily = true;
@@ -477,8 +471,7 @@ namespace LoadCanInsertedFamily_2014
                                 ICollection<Element> Families2 = collector2.OfClass(typeof(Autodesk.Revit.DB.WallType)).ToElements();
                                 foreach (Element li in Families2)
                                 {
-                                    Autodesk.Revit.DB.Element p = li as Element;
-                                    Autodesk.Revit.DB.WallType wall = p as Autodesk.Revit.DB.WallType;
+                                    Autodesk.Revit.DB.WallType wall = li as Autodesk.Revit.DB.WallType;
                                     if (wall.Name == strFamilyName)
                                     {
                                         systemtype = wall;
@@ -486,14 +479,14 @@ namespace LoadCanInsertedFamily_2014
                                     }
                                 }
 
-                                using Transaction create6 = new Transaction(doc);
-                                create6.Start("copyFamily");
-                                List<ElementId> elementIds6 = new List<ElementId>();
-                                elementIds6.Add(systemtype.Id);
+                                using Transaction trans = new Transaction(doc);
+                                trans.Start("copyFamily");
+                                List<ElementId> elementIds = new List<ElementId>();
+                                elementIds.Add(systemtype.Id);
 
                                 //最后将其复制过来
-                                ElementTransformUtils.CopyElements(fdoc, elementIds6, doc, null, new CopyPasteOptions());
-                                create6.Commit();
+                                ElementTransformUtils.CopyElements(fdoc, elementIds, doc, null, new CopyPasteOptions());
+                                trans.Commit();
                                 fdoc.Close();
                             }
                         }
@@ -514,22 +507,21 @@ namespace LoadCanInsertedFamily_2014
                         ICollection<Element> Families3 = collector3.OfClass(typeof(WallType)).ToElements();
                         foreach (Element li in Families3)
                         {
-                            Autodesk.Revit.DB.Element p = li as Element;
-                            Autodesk.Revit.DB.WallType wall = p as Autodesk.Revit.DB.WallType;
+                            Autodesk.Revit.DB.WallType wall = li as Autodesk.Revit.DB.WallType;
                             if (wall.Name == strFamilyName)
                             {
-                                type4 = wall;
+                                projectWallType = wall;
                                 break;
                             }
 
                         }
 
                         //找到墙类型后发送按键
-                        if (type4 != null)
+                        if (projectWallType != null)
                         {
-                            Transaction create7 = new Transaction(doc);
-                            create7.Start("copyFamily");
-                            create7.Commit();
+                            Transaction trans = new Transaction(doc);
+                            trans.Start("copyFamily");
+                            trans.Commit();
                             m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr);
                             #region 按键动作信息
@@ -537,7 +529,7 @@ namespace LoadCanInsertedFamily_2014
 
                             for (int i = 0; i < ch.Length; i++)
                             {
-                                SendMessage(m_IntPtr, WM_CHAR, ch[i], 0x00000);
+                                SendMessage(m_IntPtr, WM_CHAR, ch[i], 0);
                             }
                             #endregion
 
@@ -577,10 +569,6 @@ namespace LoadCanInsertedFamily_2014
                         {
 
                         }
-                    }
-                    else
-                    {
-                        continue;
                     }
                 }
             }
