@@ -74,10 +74,10 @@ namespace LoadCanInsertedFamily_2014
                     Assembly a = Assembly.GetExecutingAssembly();
                     string addinFolder = System.IO.Path.GetDirectoryName(a.Location);
                     string open = addinFolder + @"\Browser\WinFormDemo.exe";
-                    Process Process2 = Process.Start(open);
+                    Process myprocess = Process.Start(open);
                     commandData.Application.Idling -= hookedIdleUpdate;
                     hookedIdleUpdate = idleUpdate;
-                    if (Process2 != null)
+                    if (myprocess != null)
                     {
                         commandData.Application.Idling += idleUpdate;
                     }
@@ -96,12 +96,8 @@ namespace LoadCanInsertedFamily_2014
 
         private void LoadGroup(UIDocument uidoc, Document doc, string name)
         {
-            FamilySymbol fs = null;
-            Family finalF = null;
             string path=null;
-            Boolean IsRightFamily = true;
             Group finalGroup = null;
-            string GroupName = null;
             Document gDoc = null;
             Transaction transaction = new Transaction(doc, "加载");
             transaction.Start();
@@ -115,7 +111,6 @@ namespace LoadCanInsertedFamily_2014
                     if (!fi.Name.Contains("系统墙族类型"))
                     {
                         string s = fi.Name.Replace(".rvt", "");
-                        GroupName = s;
                         path = path + @"\" + s + ".rvt";
                         gDoc = doc.Application.OpenDocumentFile(path);
                         FilteredElementCollector collector = new FilteredElementCollector(gDoc);
@@ -164,15 +159,15 @@ namespace LoadCanInsertedFamily_2014
             FamilySymbol fs = null;
             string path=null;
             Boolean openWeb = false;
-            string name1=null;
+            string familyName=null;
             INIClass IC = new INIClass("config.ini", "Browser");
             string CLOSE = IC.IniReadValue("CONFIG", "CLOSE");
             string name=IC.IniReadValue("CONFIG", "Name");
             string suffix = IC.IniReadValue("CONFIG", "suffix");
 
-            foreach (Process Process in Process.GetProcesses())
+            foreach (Process process in Process.GetProcesses())
             {
-                if (Process.ProcessName == "WinFormDemo")
+                if (process.ProcessName == "WinFormDemo")
                 {
                     openWeb = true;
                     break;
@@ -180,7 +175,7 @@ namespace LoadCanInsertedFamily_2014
             }
             try
             {
-                if (CLOSE == "1" && openWeb == false)
+                if (CLOSE == "1" && !openWeb)
                 {
                     uiapp.Idling -= idleUpdate;
                     if (suffix == "rfa")
@@ -196,12 +191,10 @@ namespace LoadCanInsertedFamily_2014
 
                             foreach (FileInfo fi in Files)
                             {
-                                FileInfo fiInfo = fi;
-
-                                if (fiInfo.Name.EndsWith(".rfa"))
+                                if (fi.Name.EndsWith(".rfa"))
                                 {
-                                    String ss = fiInfo.Name.Replace(".rfa", "");
-                                    name1 = ss;
+                                    String ss = fi.Name.Replace(".rfa", "");
+                                    familyName = ss;
                                     path = path + @"\" + ss + ".rfa";
                                     doc.LoadFamily(path, out finalF);
                                     break;
@@ -212,7 +205,7 @@ namespace LoadCanInsertedFamily_2014
                             {
                                 FilteredElementCollector collector = new FilteredElementCollector(doc);
                                 ICollection<Element> familyCollection = collector.OfClass(typeof(Family)).ToElements();
-                                IEnumerable<Element> families = from el in familyCollection where el.Name == name1 select el;
+                                IEnumerable<Element> families = from el in familyCollection where el.Name == familyName select el;
                                 finalF = families.First() as Family;
                             }
 
@@ -247,11 +240,9 @@ namespace LoadCanInsertedFamily_2014
                         FileInfo[] Files2 = DF2.GetFiles();
                         foreach (FileInfo fi1 in Files2)
                         {
-                            FileInfo fiInfo = fi1;
-
-                            if (fiInfo.Name.EndsWith(".rfa"))
+                            if (fi1.Name.EndsWith(".rfa"))
                             {
-                                String ss = fiInfo.Name.Replace(".rfa", "");
+                                String ss = fi1.Name.Replace(".rfa", "");
                                 string filePath = path + @"\" + ss + ".rfa";
                                 File.Delete(filePath);
                             }
@@ -267,11 +258,9 @@ namespace LoadCanInsertedFamily_2014
                         FileInfo[] Files = DF.GetFiles();
                         foreach (FileInfo fi in Files)
                         {
-                            FileInfo fiInfo = fi;
-
-                            if (fiInfo.Name.Contains("rvt") && !fiInfo.Name.Contains("系统墙族类型"))
+                            if (fi.Name.Contains("rvt") && !fi.Name.Contains("系统墙族类型"))
                             {
-                                String ss = fiInfo.Name.Replace(".rvt", "");
+                                String ss = fi.Name.Replace(".rvt", "");
                                 string filePath = path + @"\" + ss + ".rvt";
                                 File.Delete(filePath);
                             }
@@ -285,30 +274,29 @@ namespace LoadCanInsertedFamily_2014
                         string addinFolder = System.IO.Path.GetDirectoryName(a.Location);
                         string sourcePath = addinFolder + @"\Browser\rvt\" + "系统墙族类型" + ".rvt";
                         string sourcePath2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer" + @"\" + "系统墙族类型" + ".rvt";
-                        WallType F1 = null;
-                        WallType F2 = null;
+                        WallType templateWallType = null;
+                        WallType projectWallType = null;
 
 
 
                         FilteredElementCollector collector1 = new FilteredElementCollector(doc);
                         ICollection<Element> wallTypes1 = collector1.OfClass(typeof(WallType)).ToElements();
-                        bool t2 = false;
+                        bool exists = false;
                         foreach (Element e in wallTypes1)
                         {
-                            Element ee = e as Element;
-                            WallType f = ee as WallType;
+                            WallType f = e as WallType;
                             if (f.Name == name)
                             {
-                                t2 = true;
+                                exists = true;
                                 break;
                             }
 
                         }
                         try
                         {
-                            if (t2 == false)
+                            if (!exists)
                             {
-                                if (System.IO.File.Exists(sourcePath2) == true)
+                                if (System.IO.File.Exists(sourcePath2))
                                 {
                                     gDoc = doc.Application.OpenDocumentFile(sourcePath2);
                                 }
@@ -320,11 +308,10 @@ namespace LoadCanInsertedFamily_2014
                                 wallTypes1 = collector1.OfClass(typeof(WallType)).ToElements();
                                 foreach (Element e in wallTypes1)
                                 {
-                                    Element ee = e as Element;
-                                    WallType f = ee as WallType;
+                                    WallType f = e as WallType;
                                     if (f.Name == name)
                                     {
-                                        F1 = f;
+                                        templateWallType = f;
                                         break;
                                     }
 
@@ -333,7 +320,7 @@ namespace LoadCanInsertedFamily_2014
                                 using Transaction ts = new Transaction(doc);
                                 ts.Start("copyFamily");
                                 IList<ElementId> copiedElements = new List<ElementId>();
-                                copiedElements.Add(F1.Id);
+                                copiedElements.Add(templateWallType.Id);
                                 ElementTransformUtils.CopyElements(gDoc, copiedElements, doc, null, new CopyPasteOptions());
                                 ts.Commit();
                                 gDoc.Close();
@@ -355,18 +342,17 @@ namespace LoadCanInsertedFamily_2014
                         ICollection<Element> wallTypes = collector.OfClass(typeof(WallType)).ToElements();
                         foreach (Element e in wallTypes)
                         {
-                            Element ee = e as Element;
-                            WallType f = ee as WallType;
+                            WallType f = e as WallType;
                             if (f.Name == name)
                             {
-                                F2 = f;
+                                projectWallType = f;
                                 break;
                             }
 
                         }
 
 
-                        if (F2 != null)
+                        if (projectWallType != null)
                         {
 
 
@@ -399,13 +385,11 @@ namespace LoadCanInsertedFamily_2014
                 FileInfo[] Files2 = DF2.GetFiles();
                 foreach (FileInfo fi1 in Files2)
                 {
-                    FileInfo fiInfo = fi1;
-
-                    if (!fiInfo.Name.Contains("系统墙族类型"))
+                    if (!fi1.Name.Contains("系统墙族类型"))
                     {
                         try
                         {
-                            string filePath = path + @"\" + fiInfo.Name;
+                            string filePath = path + @"\" + fi1.Name;
                             File.Delete(filePath);
                         }
                         catch { }
