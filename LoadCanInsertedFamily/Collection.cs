@@ -69,7 +69,7 @@ namespace LoadCanInsertedFamily
                 try
                 {
                     Config.IniWriteValue("CONFIG", "F", "2");
-                    bool isWinFormDemoExists = false;
+                    bool isCollectionExists = false;
                     Process[] process = Process.GetProcesses();
                     for (int i = 0; i < process.Length; i++)
                     {
@@ -78,7 +78,7 @@ namespace LoadCanInsertedFamily
                             if (process[i].ProcessName == "Collection")
                             {
 
-                                isWinFormDemoExists = true;
+                                isCollectionExists = true;
                                 ShowWindow(process[i].MainWindowHandle, 1);
                                 SetForegroundWindow(process[i].MainWindowHandle);
                                 break;
@@ -92,7 +92,7 @@ namespace LoadCanInsertedFamily
                     }
                     commandData.Application.Idling -= hookedIdleUpdate;
                     hookedIdleUpdate = idleUpdate;
-                    if (!isWinFormDemoExists)
+                    if (!isCollectionExists)
                     {
                         Assembly a = Assembly.GetExecutingAssembly();
                         string revitDirectory = System.IO.Path.GetDirectoryName(a.Location);
@@ -123,7 +123,6 @@ namespace LoadCanInsertedFamily
         {
             string appDataPath = null;
             string familyName2 = null;
-            Transaction trans = new Transaction(doc, "加载");
             try
             {
                 appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
@@ -177,7 +176,7 @@ namespace LoadCanInsertedFamily
             Family family = null;
             FamilySymbol familySymbol = null;
             string appDataPath = null;
-            bool ButtonPressed = false;
+            bool openWeb = false;
             string FamilyName = null;
             INIClass Config = new INIClass("config.ini", "Browser");
             string CLOSE = Config.IniReadValue("CONFIG", "CLOSE");
@@ -185,7 +184,7 @@ namespace LoadCanInsertedFamily
             string suffix = Config.IniReadValue("CONFIG", "suffix");
             try
             {
-                if (CLOSE == "1" && !ButtonPressed)
+                if (CLOSE == "1" && !openWeb)
                 {
                     if (suffix == "rfa")
                     {
@@ -226,16 +225,16 @@ namespace LoadCanInsertedFamily
                         t.Commit();
                         uidoc.PromptForFamilyInstancePlacement(familySymbol);
                         appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
-                        DirectoryInfo folder111 = new DirectoryInfo(appDataPath + "\\");
-                        FileInfo[] fileInfo111 = folder111.GetFiles();
+                        DirectoryInfo downloadFolder = new DirectoryInfo(appDataPath + "\\");
+                        FileInfo[] downloads = downloadFolder.GetFiles();
 
-                        foreach (FileInfo NextFile in fileInfo111)
+                        foreach (FileInfo NextFile in downloads)
                         {
                             if (NextFile.Name.EndsWith(".rfa"))
                             {
 
-                                string fname11 = NextFile.Name.Replace(".rfa", "");
-                                string uri = appDataPath + "\\" + fname11 + ".rfa";
+                                string fname = NextFile.Name.Replace(".rfa", "");
+                                string uri = appDataPath + "\\" + fname + ".rfa";
                                 File.Delete(uri);
 
                             }
@@ -362,17 +361,17 @@ namespace LoadCanInsertedFamily
                 try { doc2.Close(); }
                 catch { }
                 appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
-                DirectoryInfo folder1110 = new DirectoryInfo(appDataPath + "\\");
-                FileInfo[] fileInfo1110 = folder1110.GetFiles();
+                DirectoryInfo downloadFolder = new DirectoryInfo(appDataPath + "\\");
+                FileInfo[] downloads = downloadFolder.GetFiles();
 
-                foreach (FileInfo NextFile in fileInfo1110)
+                foreach (FileInfo NextFile in downloads)
                 {
                     if (!NextFile.Name.Contains("系统墙族类型"))
                     {
                         try
                         {
-                            string fname112 = appDataPath + "\\" + NextFile.Name;
-                            File.Delete(fname112);
+                            string uri = appDataPath + "\\" + NextFile.Name;
+                            File.Delete(uri);
                         }
                         catch { }
                     }

@@ -74,8 +74,8 @@ namespace LoadCanInsertedFamily
                     }
                     string revitDirectory = System.IO.Path.GetDirectoryName(a.Location);
 
-                    string Collection = revitDirectory + @"\Browser\WinFormDemo.exe";
-                    Process myprocess = Process.Start(@Collection);
+                    string WinFormDemo = revitDirectory + @"\Browser\WinFormDemo.exe";
+                    Process myprocess = Process.Start(@WinFormDemo);
                     commandData.Application.Idling -= hookedIdleUpdate;
                     hookedIdleUpdate = idleUpdate;
                     if (myprocess != null)
@@ -156,7 +156,7 @@ namespace LoadCanInsertedFamily
             Family family = null;
             FamilySymbol familySymbol = null;
             string appDataPath = null;
-            bool ButtonPressed = false;
+            bool openWeb = false;
             string FamilyName = null;
             INIClass Config = new INIClass("config.ini", "Browser");
             string CLOSE = Config.IniReadValue("CONFIG", "CLOSE");
@@ -167,13 +167,13 @@ namespace LoadCanInsertedFamily
             {
                 if (process[i].ProcessName == "WinFormDemo")
                 {
-                    ButtonPressed = true;
+                    openWeb = true;
                     break;
                 }
             }
             try
             {
-                if (CLOSE == "1" && !ButtonPressed)
+                if (CLOSE == "1" && !openWeb)
                 {
                     if (suffix == "rfa")
                     {
@@ -214,16 +214,16 @@ namespace LoadCanInsertedFamily
                         t.Commit();
                         uidoc.PromptForFamilyInstancePlacement(familySymbol);
                         appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
-                        DirectoryInfo folder111 = new DirectoryInfo(appDataPath + "\\");
-                        FileInfo[] fileInfo111 = folder111.GetFiles();
+                        DirectoryInfo downloadFolder = new DirectoryInfo(appDataPath + "\\");
+                        FileInfo[] downloads = downloadFolder.GetFiles();
 
-                        foreach (FileInfo NextFile in fileInfo111)
+                        foreach (FileInfo NextFile in downloads)
                         {
                             if (NextFile.Name.EndsWith(".rfa"))
                             {
 
-                                string fname11 = NextFile.Name.Replace(".rfa", "");
-                                string uri = appDataPath + "\\" + fname11 + ".rfa";
+                                string fname = NextFile.Name.Replace(".rfa", "");
+                                string uri = appDataPath + "\\" + fname + ".rfa";
                                 File.Delete(uri);
 
                             }
@@ -235,16 +235,16 @@ namespace LoadCanInsertedFamily
                     {
                         LoadGroup(uidoc, doc, name);
                         appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
-                        DirectoryInfo folder13 = new DirectoryInfo(appDataPath + "\\");
-                        FileInfo[] fileInfo13 = folder13.GetFiles();
+                        DirectoryInfo downloadFolder = new DirectoryInfo(appDataPath + "\\");
+                        FileInfo[] downloads = downloadFolder.GetFiles();
 
-                        foreach (FileInfo NextFile in fileInfo13)
+                        foreach (FileInfo NextFile in downloads)
                         {
                             if (NextFile.Name.Contains("rvt") && !NextFile.Name.Contains("系统墙族类型"))
                             {
 
-                                string fname11 = NextFile.Name.Replace(".rvt", "");
-                                string uri = appDataPath + "\\" + fname11 + ".rvt";
+                                string fname = NextFile.Name.Replace(".rvt", "");
+                                string uri = appDataPath + "\\" + fname + ".rvt";
                                 File.Delete(uri);
 
                             }
@@ -363,17 +363,17 @@ namespace LoadCanInsertedFamily
                 try { doc2.Close(); }
                 catch { }
                 appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer";
-                DirectoryInfo folder1110 = new DirectoryInfo(appDataPath + "\\");
-                FileInfo[] fileInfo1110 = folder1110.GetFiles();
+                DirectoryInfo downloadFolder = new DirectoryInfo(appDataPath + "\\");
+                FileInfo[] downloads = downloadFolder.GetFiles();
 
-                foreach (FileInfo NextFile in fileInfo1110)
+                foreach (FileInfo NextFile in downloads)
                 {
                     if (!NextFile.Name.Contains("系统墙族类型"))
                     {
                         try
                         {
-                            string fname112 = appDataPath + "\\" + NextFile.Name;
-                            File.Delete(fname112);
+                            string uri = appDataPath + "\\" + NextFile.Name;
+                            File.Delete(uri);
                         }
                         catch { }
                     }
