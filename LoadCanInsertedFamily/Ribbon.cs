@@ -70,7 +70,7 @@ namespace LoadCanInsertedFamily
         /// <returns></returns>
         public Result OnStartup(UIControlledApplication application)
         {
-            CreateRibbonPanel1(application);
+            CreateRibbonPanel(application);
             application.ControlledApplication.DocumentClosing += Closeing;
             return Result.Succeeded;
         }
@@ -100,7 +100,7 @@ namespace LoadCanInsertedFamily
             }
         }
 
-        private void CreateRibbonPanel1(UIControlledApplication application)
+        private void CreateRibbonPanel(UIControlledApplication application)
         {
             ContextualHelp ch;
             ch = new ContextualHelp(ContextualHelpType.Url, "http://www.garvovel.example/topic/garvovel+Help");
@@ -262,9 +262,6 @@ namespace LoadCanInsertedFamily
         {
             string path = null;
             string path1 = null;
-            Transaction trans = new Transaction(doc, "加载");
-
-
             try
             {
                 path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
@@ -313,10 +310,10 @@ namespace LoadCanInsertedFamily
         if (activeDoc == null) return;
         Document doc = activeDoc.Document;
         Document doc1 = null;
-        Family fam2 = null;
+        Family family = null;
         FamilySymbol fs = null;
         String path = null;
-        Boolean IsNew = false;
+        Boolean openWeb = false;
 
             string FamilyName = null;
             INIClass ini = new INIClass("config.ini", "Browser");
@@ -326,7 +323,7 @@ namespace LoadCanInsertedFamily
 
             try
             {
-                if (closeDo == "1" && !IsNew)
+                if (closeDo == "1" && !openWeb)
                 {
                     if (suffix == "rfa")
                     {
@@ -349,21 +346,21 @@ namespace LoadCanInsertedFamily
                                 path = path + "\\" + filename + ".rfa";
 
 
-                                doc.LoadFamily(path, out fam2);
+                                doc.LoadFamily(path, out family);
 
                                 break;
                             }
-                            if (fam2 == null)
+                            if (family == null)
                             {
 
                                 FilteredElementCollector collector = new FilteredElementCollector(doc);
 
-                                ICollection<Element> Familiesa = collector.OfClass(typeof(Family)).ToElements();
-                                IEnumerable<Element> fams = Familiesa.Where(el => el.Name == FamilyName);
-                                fam2 = fams.First() as Family;
+                                ICollection<Element> families = collector.OfClass(typeof(Family)).ToElements();
+                                IEnumerable<Element> fams = families.Where(el => el.Name == FamilyName);
+                                family = fams.First() as Family;
 
                             }
-                            fs = doc.GetElement(fam2.GetFamilySymbolIds().ElementAt(0)) as FamilySymbol;
+                            fs = doc.GetElement(family.GetFamilySymbolIds().ElementAt(0)) as FamilySymbol;
 
 
 
@@ -412,23 +409,23 @@ namespace LoadCanInsertedFamily
                         string path1 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
                            @"\NBimer\系统墙族类型.rvt";
 
-                        WallType wtye = null;
-                        WallType wtye1 = null;
+                        WallType templateWallType = null;
+                        WallType projectWallType = null;
                         FilteredElementCollector collector = new FilteredElementCollector(doc);
                         ICollection<Element> eIdlist = collector.OfClass(typeof(WallType)).ToElements();
-                        Boolean IsExl = false;
+                        Boolean exists = false;
                         foreach (Element el in eIdlist)
                         {
-                            WallType wtye2 = el as WallType;
-                            if (wtye2.Name == nameF)
+                            WallType wallType = el as WallType;
+                            if (wallType.Name == nameF)
                             {
-                                IsExl = true;
+                                exists = true;
                                 break;
                             }
                         }
                         try
                         {
-                            if (!IsExl)
+                            if (!exists)
                             {
                                 if (File.Exists(path1))
                                 {
@@ -443,10 +440,10 @@ namespace LoadCanInsertedFamily
                                 ICollection<Element> eIdlist1 = collector1.OfClass(typeof(WallType)).ToElements();
                                 foreach (Element el in eIdlist1)
                                 {
-                                    WallType wtye2 = el as WallType;
-                                    if (wtye2.Name == nameF)
+                                    WallType wallType = el as WallType;
+                                    if (wallType.Name == nameF)
                                     {
-                                        wtye = wtye2;
+                                        templateWallType = wallType;
                                         break;
                                     }
                                 }
@@ -455,7 +452,7 @@ namespace LoadCanInsertedFamily
                                 trans.Start("copyFamily");
 
                                 IList<ElementId> ids = new List<ElementId>();
-                                ids.Add(wtye.Id);
+                                ids.Add(templateWallType.Id);
                                 ElementTransformUtils.CopyElements(doc1, ids, doc, null, new CopyPasteOptions());
                                 trans.Commit();
                                doc1.Close();
@@ -479,19 +476,19 @@ namespace LoadCanInsertedFamily
                         ICollection<Element> eIdlist2 = collector2.OfClass(typeof(WallType)).ToElements();
                         foreach (Element el in eIdlist2)
                         {
-                            WallType wtye2 = el as WallType;
-                            if (wtye2.Name == nameF)
+                            WallType wallType = el as WallType;
+                            if (wallType.Name == nameF)
                             {
-                                wtye1 = wtye2;
+                                projectWallType = wallType;
                                 break;
                             }
                         }
 
-                        if (wtye1 != null)
+                        if (projectWallType != null)
                         {
                             Transaction trans1 = new Transaction(doc);
                             trans1.Start("copyFamily");
-                            doc.SetDefaultElementTypeId(ElementTypeGroup.WallType, wtye1.Id);
+                            doc.SetDefaultElementTypeId(ElementTypeGroup.WallType, projectWallType.Id);
                             trans1.Commit();
                             m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
                             SetForegroundWindow(m_IntPtr);
