@@ -15,14 +15,14 @@ namespace Set
             try
             {
                 Boolean is64 = Environment.Is64BitOperatingSystem;
-                String UninPath;
+                String uninstallArguments;
                 if (is64)
                 {
-                     UninPath = "/x {36A76E6D-E9DC-456D-A1AF-AF2EEE69E5DE} /qr";
+                     uninstallArguments = "/x {36A76E6D-E9DC-456D-A1AF-AF2EEE69E5DE} /qr";
                 }
                 else
                 {
-                    UninPath = "/x {88191918-37B1-4630-B810-F5DC4B86F81F} /qr";
+                    uninstallArguments = "/x {88191918-37B1-4630-B810-F5DC4B86F81F} /qr";
                 }
 
                 String Path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ElbeTorFamilyHelp\\config.ini";
@@ -33,7 +33,7 @@ namespace Set
                     {
                         Process UnInstall = new Process();
                         UnInstall.StartInfo.FileName = @"C:\Windows\System32\msiexec.exe";
-                        UnInstall.StartInfo.Arguments = UninPath;
+                        UnInstall.StartInfo.Arguments = uninstallArguments;
                         UnInstall.Start();
                         if (UnInstall.HasExited)
                             UnInstall.Kill();
