@@ -95,7 +95,7 @@ namespace LoadCanInsertedFamily
             {
                 INIClass ini = new INIClass("config.ini", "Browser");
                 ini.IniWriteValue("CONFIG", "PathName",arg.Document.PathName);
-                arg.Document.Application.DocumentClosed += DocClosed; ;
+                arg.Document.Application.DocumentClosed += DocClosed;
 
             }
         }
@@ -181,7 +181,7 @@ namespace LoadCanInsertedFamily
             button.Enabled = false;
 
             Autodesk.Revit.UI.TextBox textBox = items[0] as Autodesk.Revit.UI.TextBox;
-            textBox.Image = new BitmapImage(new Uri(Path.Combine(ButtonIconsFolder, "search.ico"), UriKind.Absolute)); ;
+            textBox.Image = new BitmapImage(new Uri(Path.Combine(ButtonIconsFolder, "search.ico"), UriKind.Absolute));
             textBox.ShowImageAsButton = true;
             textBox.ToolTip = "搜索BIM构件";
             textBox.PromptText = "搜索项目案例、系统族、构件族";

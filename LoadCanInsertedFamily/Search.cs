@@ -259,7 +259,7 @@ namespace LoadCanInsertedFamily
                         string path = revitDirectory + @"\Browser\rvt\系统墙族类型.rvt";
 
 
-                        string appDataPath1 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer\系统墙族类型.rvt"; ;
+                        string appDataPath1 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NBimer\系统墙族类型.rvt";
 
                         WallType sym = null;
                         WallType sym2 = null;
@@ -339,7 +339,7 @@ namespace LoadCanInsertedFamily
                             doc.SetDefaultElementTypeId(ElementTypeGroup.WallType, sym2.Id);
                             t4.Commit();
                             m_IntPtr = Process.GetCurrentProcess().MainWindowHandle;
-                            SetForegroundWindow(m_IntPtr); ;
+                            SetForegroundWindow(m_IntPtr);
 
                             byte[] OpenText = System.Text.Encoding.ASCII.GetBytes("wa");
                             for (int i = 0; i < OpenText.Length; i++)
