@@ -31,9 +31,10 @@ namespace _2014227
             foreach (string line in File.ReadAllLines(filePath))
             {
                 string text = line.Trim();
-                if (Header(text) != null)
+                string header = Header(text);
+                if (header != null)
                 {
-                    current = Header(text);
+                    current = header;
                 }
                 else if (SameName(current, section) && IsKey(text, key))
                 {
@@ -55,9 +56,10 @@ namespace _2014227
             for (int i = 0; i < lines.Count; i++)
             {
                 string text = lines[i].Trim();
-                if (Header(text) != null)
+                string header = Header(text);
+                if (header != null)
                 {
-                    current = Header(text);
+                    current = header;
                     if (SameName(current, section))
                     {
                         sectionEnd = i + 1;
